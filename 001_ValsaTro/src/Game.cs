@@ -1065,7 +1065,7 @@ namespace ValsaTro
         }
 
         // --- command dispatch (from the browser) ---
-        public static (bool ok, string err, object data) Command(string op, System.Text.Json.JsonElement m)
+        public static (bool ok, string error, object value) Command(string op, System.Text.Json.JsonElement m)
         {
             // Reads "n" as a 32-bit integer from 1 to MaxAmount and throws on anything else. The
             // error therefore leaves Command as an exception, not as an error tuple.
