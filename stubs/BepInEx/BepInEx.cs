@@ -236,19 +236,6 @@ namespace BepInEx.Unity.IL2CPP
                     catch (Exception e) { log.LogError($"Error loading [{info.Name}]: {(e.InnerException ?? e)}"); }
                 }
         }
-
-        /// <summary>Loads every .dll in the plug-in folder (BepInEx/plugins) and its subfolders.</summary>
-        public static void LoadPluginFolder()
-        {
-            var asms = new List<Assembly>();
-            foreach (var dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
-            {
-                var name = AssemblyName.GetAssemblyName(dll).Name;
-                var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
-                asms.Add(loaded ?? Assembly.LoadFrom(dll));
-            }
-            LoadPlugins(asms);
-        }
     }
 }
 

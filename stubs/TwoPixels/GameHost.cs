@@ -47,6 +47,9 @@ namespace TwoPixels.StandIn
             UnityEngine.Object.DontDestroyOnLoad(saver);
             TwoPixelsEasyAutoSaveHelper.Instance = saver.AddComponent<TwoPixelsEasyAutoSaveHelper>();
             WorldBuilder.CreateMenu();
+            // The game's font assets: TextMeshPro's default face and the game's own heavy face.
+            TMPro.TMP_Settings.defaultFontAsset = new TMPro.TMP_FontAsset("LiberationSans SDF");
+            new TMPro.TMP_FontAsset("Rounded-Black SDF");
 
             IL2CPPChainloader.LoadPlugins(plugins ?? Enumerable.Empty<Assembly>());
         }

@@ -37,6 +37,12 @@ public class RunTests
         Assert.Equal(2, s.GetProperty("slot").GetInt32());
         Assert.Equal("cozy", s.GetProperty("mode").GetString());
         Assert.True(s.GetProperty("totalOnMap").GetInt64() > 0);
+
+        w.Cmd("add_balls", new { n = 10, show = false });
+        Assert.Equal("resetting", w.Cmd("reset_run").GetProperty("error").GetString());
+        w.Until(() => w.Phase() == "playing", "the reset run", 60);
+        Assert.Equal(0, w.LastState.GetProperty("added").GetInt64());
+        Assert.Equal("cozy", w.LastState.GetProperty("mode").GetString());
     }
 
     [Fact]
@@ -62,6 +68,9 @@ public class RunTests
         Assert.Equal(0, s.GetProperty("pendingAdd").GetInt32());
         // The first 150 of the new spots (the rain budget) fall at once: live, non-kinematic balls.
         Assert.All(room._ballSpots.Skip(before).Take(150), x => Assert.False(x.Instance.Body.isKinematic));
+        // The sweep finds more of them floating in the air and lets physics drop them too.
+        w.Frames(20);
+        Assert.True(room._ballSpots.Skip(before).Count(x => x.Instance != null && !x.Instance.Body.isKinematic) > 150);
     }
 
     [Fact]
