@@ -128,7 +128,64 @@ namespace UnityEngine
             new Il2CppReferenceArray<Object>(Live(type.Managed, includeInactive).ToArray());
 
         public static T FindAnyObjectByType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
+
+        /// <summary>A copy: a GameObject with its children and components, or an asset with its data (arrays copied).</summary>
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
+
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            var o = original.Self;
+            if (o is GameObject go) return (T)(Object)GameObject.Clone(go, parent);
+            if (o is Component c) return (T)(Object)GameObject.Clone(c.gameObject, parent).GetComponent(c.GetType());
+            var copy = (Object)Activator.CreateInstance(o.GetType(), true);
+            CopyFields(o, copy, null);
+            copy.name = o.name + "(Clone)";
+            return (T)copy;
+        }
+
+        /// <summary>Copies the fields declared below Object (below Component for components); arrays and
+        /// lists are copied, references into a cloned hierarchy are mapped to their clones.</summary>
+        internal static void CopyFields(Object from, Object to, Dictionary<Object, Object> map)
+        {
+            for (var t = from.GetType(); t != typeof(Object) && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    var v = f.GetValue(from);
+                    if (v is Array a) v = a.Clone();
+                    else if (v is IList l && v.GetType().IsGenericType) v = Activator.CreateInstance(v.GetType(), l);
+                    else if (v is Object u && map != null && map.TryGetValue(u, out var m)) v = m;
+                    f.SetValue(to, v);
+                }
+        }
     }
+
+    /// <summary>An asset made in code.</summary>
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
+    }
+
+    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    public sealed class HeaderAttribute : Attribute
+    {
+        public readonly string header;
+        public HeaderAttribute(string header) { this.header = header; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class CreateAssetMenuAttribute : Attribute
+    {
+        public string menuName { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public readonly int order;
+        public DefaultExecutionOrder(int order) { this.order = order; }
+    }
+
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public static class Resources
     {
@@ -267,6 +324,83 @@ namespace UnityEngine
             base.DestroyNow();
         }
 
+        public bool isStatic { get; set; }
+
+        /// <summary>A shape with a mesh filter, a renderer and a fitting collider (the mesh itself is not built).</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>();
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else go.AddComponent<BoxCollider>();
+            return go;
+        }
+
+        public T GetComponentInChildren<T>() where T : class => GetComponentsInChildren<T>(false).FirstOrDefault();
+
+        /// <summary>This object's and its descendants' components of the type, depth first; inactive ones only when asked.</summary>
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
+        {
+            var found = new List<T>();
+            Collect(G, found, includeInactive);
+            return found.ToArray();
+        }
+
+        private static void Collect<T>(GameObject g, List<T> found, bool includeInactive) where T : class
+        {
+            if (!includeInactive && !g.activeInHierarchy) return;
+            foreach (var c in g._components) if (c is T t && c.IsAlive) found.Add(t);
+            foreach (var child in g._transform.Children) Collect(child.gameObject, found, includeInactive);
+        }
+
+        internal T GetComponentInParent<T>() where T : class
+        {
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var c = t.gameObject.GetComponent<T>();
+                if (c != null) return c;
+            }
+            return null;
+        }
+
+        /// <summary>A copy of the hierarchy under parent (local pose kept); Awake runs on the copy once it is built.</summary>
+        internal static GameObject Clone(GameObject source, Transform parent)
+        {
+            var map = new Dictionary<Object, Object>();
+            var copy = CloneTree(source, map);
+            copy.name = source.name + "(Clone)";
+            foreach (var kv in map)
+                if (kv.Key is Component sc && !(sc is Transform)) CopyFields(sc, kv.Value, map);
+            copy._transform.SetParent(parent, false);
+            if (copy.activeInHierarchy) copy.WakeTree();
+            return copy;
+        }
+
+        private static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
+        {
+            var g = new GameObject(src.name) { layer = src.layer, tag = src.tag };
+            g._activeSelf = false;
+            map[src] = g;
+            if (src._transform is RectTransform) g.UseRectTransform();
+            var st = src._transform;
+            g._transform.localPosition = st.localPosition;
+            g._transform.localRotation = st.localRotation;
+            g._transform.localScale = st.localScale;
+            map[st] = g._transform;
+            foreach (var c in src._components)
+            {
+                if (c is Transform || !c.IsAlive) continue;
+                var nc = Create(c.GetType());
+                g.Attach(nc);
+                map[c] = nc;
+            }
+            foreach (var child in st.Children)
+                CloneTree(child.gameObject, map)._transform.SetParent(g._transform, false);
+            g._activeSelf = src._activeSelf;
+            return g;
+        }
+
         public static GameObject Find(string name) =>
             (GameObject)Live(typeof(GameObject), false).FirstOrDefault(o => o.name == name);
     }
@@ -305,6 +439,9 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
+        public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
+        public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
 
         internal void AwakeOnce()
         {
@@ -446,6 +583,14 @@ namespace UnityEngine
             var v = Quaternion.Inverse(_localRotation) * (local - _localPosition);
             return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
+
+        public void SetPositionAndRotation(Vector3 p, Quaternion r)
+        {
+            position = p;
+            rotation = r;
+        }
+
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;

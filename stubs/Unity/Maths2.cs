@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the Unity engine: more value types and statics, computed with Unity's definitions:
- * Vector2Int (a dictionary key), Bounds (centre and extents), Matrix4x4 (TRS, inverse, MultiplyPoint3x4)
+ * Vector4 (a plain four-float store), Vector2Int (a dictionary key), Bounds (centre and extents), Matrix4x4 (TRS, inverse, MultiplyPoint3x4)
  * and Random (System.Random behind Unity's calls, with Random.InitState as the seed hook).
  */
 using System;
@@ -8,6 +8,13 @@ using System.Globalization;
 
 namespace UnityEngine
 {
+    public struct Vector4
+    {
+        public float x, y, z, w;
+        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
+    }
+
     public struct Vector2Int : IEquatable<Vector2Int>
     {
         public int x, y;

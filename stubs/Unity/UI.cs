@@ -1,5 +1,5 @@
 /*
- * STAND-IN for the Unity engine: canvases, materials, UI graphics and TextMeshPro. Nothing is drawn;
+ * STAND-IN for the Unity engine: canvases, shaders (property ids), materials, UI graphics and TextMeshPro. Nothing is drawn;
  * every value set is stored and reads back, and a text's preferred width follows its length and
  * font size so layout code that shrinks wide text has something to measure.
  */
@@ -18,7 +18,22 @@ namespace UnityEngine
 
     public class Shader : Object
     {
+        private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
+
         public static Shader Find(string name) => new Shader { name = name };
+
+        /// <summary>A stable id per property name.</summary>
+        public static int PropertyToID(string name)
+        {
+            lock (Ids)
+            {
+                if (!Ids.TryGetValue(name, out var id)) Ids[name] = id = Ids.Count + 1;
+                return id;
+            }
+        }
+
+        public static void SetGlobalFloat(int id, float value) { }
+        public static void SetGlobalVectorArray(int id, Vector4[] values) { }
     }
 
     public class Material : Object
@@ -36,6 +51,9 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
+        public bool enableInstancing { get; set; }
+        public int renderQueue { get; set; } = 2000;
+        public void SetTexture(string property, Texture value) => _values[property] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);

@@ -31,6 +31,7 @@ public class DisabledTests
         p.StandardInput.WriteLine("caught");
         p.StandardInput.Close();
         Assert.True(p.WaitForExit(60000));
+        p.WaitForExit();   // and the redirected output is read to its end
         Assert.Contains("slot 3 new game", output.ToString());
         Assert.Contains("ValsaTro Interactive is disabled in its config file.", output.ToString());
         Assert.DoesNotContain("loaded (game build", output.ToString());
