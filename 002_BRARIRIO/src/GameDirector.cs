@@ -170,7 +170,7 @@ namespace BRARIRIO
         {
             _levelNum = Mathf.Clamp(n, 1, 100);
             var def = LevelLibrary.Get(_levelNum);
-            level.Focus(_levelNum, rebuild: true);
+            level.Focus(_levelNum, true);
             env.Apply(def, def.bounds.center);
             ui.SetLevel(_low <= 0 ? _low : _levelNum, def.name, LevelLibrary.ZoneName(def.zone));
             Respawn();
@@ -243,7 +243,7 @@ namespace BRARIRIO
             _inWaterAlert = true;
             _waterContactAt = Time.time;
             rig.Shake(0.15f);
-            monster.Hear(p, loud: true);
+            monster.Hear(p, true);
         }
 
         void OnLeftWater()
@@ -304,7 +304,7 @@ namespace BRARIRIO
                 s.currentLevel = _levelNum;
                 s.bestLevel = Mathf.Max(s.bestLevel, _levelNum);
                 Store.MarkSave();
-                level.Focus(_levelNum, rebuild: false);
+                level.Focus(_levelNum, false);
                 var def = LevelLibrary.Get(_levelNum);
                 env.Apply(def, def.bounds.center);
                 ui.SetLevel(_levelNum, def.name, LevelLibrary.ZoneName(def.zone));

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using BRARIRIO;
+using Companion;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>The game as a player starts it: a GameRoot whose assets are blank placeholders, the command
+/// line passed through, frames run by the stand-in loop; optionally Kaiser Interactive on loopback.</summary>
+sealed class Booted : IDisposable
+{
+    public readonly GameObject go;
+    public readonly GameRoot root;
+    public readonly CompanionServer kaiser;
+    public readonly BlockingCollection<BridgeMsg> fromGame = new BlockingCollection<BridgeMsg>();
+    public readonly List<string> notes = new List<string>();
+
+    public GameDirector director => root.director;
+
+    /// <summary>CommandLine's copy of the process arguments, set as the player's command line would be.</summary>
+    static readonly FieldInfo Args = typeof(CommandLine).GetField("_args", BindingFlags.NonPublic | BindingFlags.Static);
+
+    public Booted(bool dev = false, bool link = false, string token = "kaiser-secret")
+    {
+        var args = new List<string> { "BRARIRIO", "-braririo-data", Path.Combine(Path.GetTempPath(), "braririo-game-" + Guid.NewGuid().ToString("N")) };
+        if (dev) args.Add("-braririo-dev");
+        if (link)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            kaiser = new CompanionServer("kaiser", port, "kaiser-secret");
+            kaiser.Note += n => { lock (notes) notes.Add(n); };
+            kaiser.Start();
+            args.AddRange(new[] { "-kaiser-port", port.ToString(), "-kaiser-token", token });
+        }
+        Args.SetValue(null, args.ToArray());
+        go = new GameObject("GameRoot");
+        go.SetActive(false);
+        root = go.AddComponent<GameRoot>();
+        root.assets = ScriptableObject.CreateInstance<GameAssets>();
+        go.SetActive(true);
+    }
+
+    public void Frames(int n, float dt = 1f / 30f)
+    {
+        for (int i = 0; i < n; i++)
+        {
+            PlayerLoop.Step(dt);
+            while (kaiser != null && kaiser.Received.TryTake(out var raw)) fromGame.Add(JsonUtility.FromJson<BridgeMsg>(raw));
+        }
+    }
+
+    public void Until(Func<bool> done, string what, double seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("waited for " + what);
+            Frames(1);
+            Thread.Sleep(1);
+        }
+    }
+
+    public void Click(string label)
+    {
+        var b = Object.FindObjectsOfType(Il2CppInterop.Runtime.Il2CppType.Of<UnityEngine.UI.Button>(), false)
+            .Select(o => o.TryCast<UnityEngine.UI.Button>()).First(x => x.name == "Btn " + label);
+        b.onClick.Invoke();
+    }
+
+    /// <summary>Sends a command from Kaiser Interactive and runs frames until its ack.</summary>
+    public BridgeMsg Cmd(string json)
+    {
+        long id = JsonUtility.FromJson<BridgeMsg>(json).id;
+        Assert.True(kaiser.SendAsync(json).Result);
+        BridgeMsg ack = null;
+        Until(() => { while (fromGame.TryTake(out var m)) if (m.t == "ack" && m.id == id) ack = m; return ack != null; }, "the ack");
+        return ack;
+    }
+
+    public void Dispose()
+    {
+        director.bridge.Stop();
+        Object.DestroyImmediate(go);
+        kaiser?.Dispose();
+        Args.SetValue(null, null);
+    }
+}
+
+public class GameTests
+{
+    [Fact]
+    public void Menu_Play_starts_level_1()
+    {
+        using var g = new Booted();
+        g.Frames(5);
+        Assert.Equal(Phase.Menu, g.director.phase);
+        g.Click("Play");
+        g.Frames(2);
+        Assert.Equal(Phase.Playing, g.director.phase);
+        Assert.Equal(1, g.director.Level);
+        Assert.True(Store.Save.hasRun);
+    }
+
+    [Fact]
+    public void Up_3_from_Kaiser_Interactive_is_acknowledged_and_level_4_follows_the_transition()
+    {
+        using var g = new Booted(link: true);
+        g.Until(() => g.director.bridge.Connected, "the link");
+        g.Frames(2);
+        g.Click("Play");
+        var ack = g.Cmd("{\"t\":\"cmd\",\"id\":41,\"op\":\"up\",\"n\":3}");
+        Assert.True(ack.ok);
+        Assert.Equal("level 4", ack.msg);
+        Assert.Equal(4, ack.level);
+        Assert.Equal(Phase.Transition, g.director.phase);
+        BridgeMsg state = null;
+        g.Until(() => { while (g.fromGame.TryTake(out var m)) if (m.t == "state") state = m; return state?.phase == "playing"; }, "the new level", 60);
+        Assert.Equal(4, state.level);
+        Assert.Equal(LevelLibrary.Get(4).name, state.levelName);
+        Assert.Equal(4, g.director.Level);
+
+        var unknown = g.Cmd("{\"t\":\"cmd\",\"id\":42,\"op\":\"fly\"}");
+        Assert.False(unknown.ok);
+        Assert.Equal("unknown op", unknown.msg);
+    }
+
+    [Fact]
+    public void A_wrong_token_is_refused()
+    {
+        using var g = new Booted(link: true, token: "a-guess");
+        g.Until(() => g.director.bridge.Status.StartsWith("not connected"), "the refusal");
+        Assert.False(g.director.bridge.Connected);
+        lock (g.notes) Assert.Contains(g.notes, n => n.Contains("wrong token"));
+    }
+}
