@@ -180,8 +180,11 @@ namespace Companion
             server.Note += s => Console.WriteLine("# " + s);
             server.Start();
             Task.Run(() => { foreach (var m in server.Received.GetConsumingEnumerable()) Console.WriteLine(m); });
+            // A plain reader on the input stream: Console.ReadLine would hold the console's lock while it
+            // waits for a line and stall the printing of what the game sends.
+            using var input = new StreamReader(Console.OpenStandardInput());
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = input.ReadLine()) != null)
             {
                 if (line.Trim().Length == 0) continue;
                 if (!server.SendAsync(line).GetAwaiter().GetResult()) Console.WriteLine("# no game connected");
