@@ -29,9 +29,15 @@ sealed class Booted : IDisposable
     static readonly FieldInfo Args = typeof(CommandLine).GetField("_args", BindingFlags.NonPublic | BindingFlags.Static);
 
     public Booted(bool dev = false, bool link = false, string token = "kaiser-secret")
+        : this(Path.Combine(Path.GetTempPath(), "braririo-game-" + Guid.NewGuid().ToString("N")), link, token, dev ? new[] { "-braririo-dev" } : new string[0]) { }
+
+    /// <summary>Boots on a given data folder with further command-line flags, optionally with Kaiser Interactive.</summary>
+    public Booted(string data, bool link, params string[] flags) : this(data, link, "kaiser-secret", flags) { }
+
+    Booted(string data, bool link, string token, string[] flags)
     {
-        var args = new List<string> { "BRARIRIO", "-braririo-data", Path.Combine(Path.GetTempPath(), "braririo-game-" + Guid.NewGuid().ToString("N")) };
-        if (dev) args.Add("-braririo-dev");
+        var args = new List<string> { "BRARIRIO", "-braririo-data", data };
+        args.AddRange(flags);
         if (link)
         {
             var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
@@ -45,8 +51,21 @@ sealed class Booted : IDisposable
         go = new GameObject("GameRoot");
         go.SetActive(false);
         root = go.AddComponent<GameRoot>();
-        root.assets = ScriptableObject.CreateInstance<GameAssets>();
+        var assets = ScriptableObject.CreateInstance<GameAssets>();
+        assets.monsterModel = Blank("CreatureModel", "head", "jaw");
+        assets.crowModel = Blank("CrowModel", "head");
+        root.assets = assets;
         go.SetActive(true);
+    }
+
+    /// <summary>A blank model, as the player example makes it: an inactive template with nested bones.</summary>
+    static GameObject Blank(string name, params string[] bones)
+    {
+        var model = new GameObject(name);
+        var at = model.transform;
+        foreach (var b in bones) { var t = new GameObject(b).transform; t.SetParent(at, false); at = t; }
+        model.SetActive(false);
+        return model;
     }
 
     public void Frames(int n, float dt = 1f / 30f)
@@ -84,6 +103,45 @@ sealed class Booted : IDisposable
         BridgeMsg ack = null;
         Until(() => { while (fromGame.TryTake(out var m)) if (m.t == "ack" && m.id == id) ack = m; return ack != null; }, "the ack");
         return ack;
+    }
+
+    /// <summary>A keyboard plugged in and made current, as the input system has one.</summary>
+    public UnityEngine.InputSystem.Keyboard Keys()
+    {
+        var kb = new UnityEngine.InputSystem.Keyboard();
+        UnityEngine.InputSystem.Keyboard.MakeCurrent(kb);
+        return kb;
+    }
+
+    /// <summary>Holds the keys down for the given seconds of 1/20 s frames, then lets go.</summary>
+    public void Hold(float seconds, params UnityEngine.InputSystem.Controls.KeyControl[] keys)
+    {
+        foreach (var k in keys) k.Press();
+        Frames(Mathf.RoundToInt(seconds * 20f), 1f / 20f);
+        foreach (var k in keys) k.Release();
+    }
+
+    /// <summary>The texts the UI shows now, optionally on one screen (Menu, HUD, Pause, Victory, SettingsHost).</summary>
+    public string[] Texts(string screen = null)
+    {
+        var t = director.ui.transform.Find("Canvas");
+        if (screen != null) t = t.Find(screen);
+        return t.GetComponentsInChildren<UnityEngine.UI.Text>(false).Select(x => x.text).ToArray();
+    }
+
+    /// <summary>Drags the named settings slider to a value (what the slider reports while it is dragged).</summary>
+    public void Slide(string label, float value)
+    {
+        var row = director.ui.GetComponentsInChildren<UnityEngine.UI.LayoutElement>(false).First(e => e.name == "Slider " + label);
+        row.GetComponentInChildren<UnityEngine.UI.Slider>().onValueChanged.Invoke(value);
+    }
+
+    /// <summary>Runs frames until Kaiser Interactive has received the named event.</summary>
+    public BridgeMsg Event(string msg, double seconds = 30)
+    {
+        BridgeMsg ev = null;
+        Until(() => { while (ev == null && fromGame.TryTake(out var m)) if (m.t == "event" && m.msg == msg) ev = m; return ev != null; }, "the event " + msg, seconds);
+        return ev;
     }
 
     public void Dispose()
