@@ -113,8 +113,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), string> _orphans = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
-        public string ConfigFilePath => _path;
-
         public ConfigFile(string path, bool saveOnInit, BepInPlugin owner = null)
         {
             _path = path;

@@ -77,11 +77,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         protected Il2CppArrayBase(T[] items) { Items = items; }
 
-        protected Il2CppArrayBase(IntPtr pointer) : base(pointer)
-        {
-            Items = (Original as Il2CppArrayBase<T>)?.Items ?? Array.Empty<T>();
-        }
-
         Array IArrayStorage.Storage => Items;
         public int Length => Items.Length;
 
@@ -98,12 +93,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
         public Il2CppReferenceArray(long size) : base(new T[size]) { }
-        // An int size would otherwise bind to the pointer constructor (int converts to nint).
-        public Il2CppReferenceArray(int size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
-        public Il2CppReferenceArray(IntPtr pointer) : base(pointer) { }
-
-        public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
     }
 }
 
@@ -153,7 +143,6 @@ namespace Il2CppSystem
         private readonly string _value;
         public String(string value) { _value = value; }
         public static implicit operator string(String s) => s?._value;
-        public static implicit operator String(string s) => s == null ? null : new String(s);
         public override string ToString() => _value;
     }
 

@@ -30,7 +30,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
 
     public sealed class Light : Behaviour
@@ -97,7 +97,7 @@ namespace UnityEngine
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => _level = Math.Clamp(index, 0, names.Length - 1);
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {

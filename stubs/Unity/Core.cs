@@ -18,13 +18,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -185,7 +178,7 @@ namespace UnityEngine
         public DefaultExecutionOrder(int order) { this.order = order; }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere }
 
     public static class Resources
     {
@@ -202,8 +195,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -217,7 +208,6 @@ namespace UnityEngine
         private GameObject G => (GameObject)Self;
 
         public Transform transform => G._transform;
-        public GameObject gameObject => G;
         public bool activeSelf => G._activeSelf;
 
         public bool activeInHierarchy
@@ -400,9 +390,6 @@ namespace UnityEngine
             g._activeSelf = src._activeSelf;
             return g;
         }
-
-        public static GameObject Find(string name) =>
-            (GameObject)Live(typeof(GameObject), false).FirstOrDefault(o => o.name == name);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -410,7 +397,6 @@ namespace UnityEngine
     {
         public readonly Type[] Types;
         public RequireComponent(Type type) { Types = new[] { type }; }
-        public RequireComponent(Type type, Type type2) { Types = new[] { type, type2 }; }
     }
 
     public class Component : Object
@@ -427,7 +413,6 @@ namespace UnityEngine
 
         public GameObject gameObject => C._gameObject;
         public Transform transform => C._gameObject?.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         internal override string NameCore
         {
@@ -438,7 +423,6 @@ namespace UnityEngine
         internal override bool ActiveForFind => _gameObject == null || _gameObject.activeInHierarchy;
 
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
         public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -506,7 +490,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
@@ -642,7 +625,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float smoothDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
     }

@@ -21,8 +21,6 @@ namespace UnityEngine
 
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
 
-        public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
-        public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
         public bool Equals(Vector2Int o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is Vector2Int v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -37,7 +35,6 @@ namespace UnityEngine
 
         public Vector3 center => _center;
         public Vector3 extents => _extents;
-        public Vector3 size => _extents * 2f;
         public Vector3 min => _center - _extents;
         public Vector3 max => _center + _extents;
 
@@ -56,8 +53,6 @@ namespace UnityEngine
     public struct Matrix4x4
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
-
-        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         /// <summary>Translation, rotation and scale: p' = pos + rot * (scale * p).</summary>
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic }
 
     public sealed class AudioSource : Behaviour
     {
@@ -35,7 +35,7 @@ namespace UnityEngine
 
     public class RuntimeAnimatorController : Object { }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     public struct AnimatorStateInfo
     {
@@ -86,11 +86,11 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemRenderMode { Billboard, Stretch }
+    public enum ParticleSystemScalingMode { Hierarchy }
+    public enum ParticleSystemShapeType { Sphere }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     public sealed class ParticleSystemRenderer : Renderer
     {

@@ -21,7 +21,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         public int value;
-        public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     }
 
@@ -31,7 +30,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Rigidbody : Component
@@ -41,7 +39,6 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public Vector3 linearVelocity { get; set; }
         public void WakeUp() => _sleeping = false;
-        public void Sleep() => _sleeping = true;
         public bool IsSleeping() => _sleeping;
     }
 
@@ -427,13 +424,6 @@ namespace UnityEngine
             if (dr > dy) { n = u; return dr; }
             n = new Vector3(0f, Mathf.Sign(l.y), 0f);
             return dy;
-        }
-
-        /// <summary>The nearest point of the shape to p (p itself inside).</summary>
-        public Vector3 Closest(Vector3 p)
-        {
-            float d = Distance(p, out var n);
-            return d > 0f ? p - n * d : p;
         }
 
         // ---- segment a–b against the shape: least signed distance, where on the segment, the normal ----

@@ -51,7 +51,7 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 }
+    public enum SkinQuality { Auto, Bone1, Bone2 }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -73,7 +73,7 @@ namespace UnityEngine
         internal void CopyFrom(MaterialPropertyBlock b) { foreach (var kv in b._colors) _colors[kv.Key] = kv.Value; }
     }
 
-    public enum FogMode { Linear = 1, Exponential, ExponentialSquared }
+    public enum FogMode { ExponentialSquared = 3 }
 
     public static class RenderSettings
     {
@@ -94,15 +94,15 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 4, CustomProvided }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum AmbientMode { Skybox, Trilight, Flat = 3, Custom }
-    public enum DefaultReflectionMode { Skybox, Custom }
-    public enum ReflectionProbeClearFlags { Skybox = 1, SolidColor }
-    public enum ReflectionProbeMode { Baked, Realtime, Custom }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum AmbientMode { Skybox, Trilight }
+    public enum DefaultReflectionMode { Skybox }
+    public enum ReflectionProbeClearFlags { Skybox = 1 }
+    public enum ReflectionProbeMode { Baked, Realtime }
     public enum ReflectionProbeRefreshMode { OnAwake, EveryFrame, ViaScripting }
-    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce, IndividualFaces, NoTimeSlicing }
+    public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce }
 
     public class RenderPipelineAsset : ScriptableObject { }
 
@@ -150,8 +150,8 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.Rendering.Universal
 {
     public enum TonemappingMode { None, Neutral, ACES }
-    public enum FilmGrainLookup { Thin1, Thin2, Medium1, Medium2, Medium3, Medium4, Medium5, Medium6, Large01, Large02, Custom }
-    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing, TemporalAntiAliasing }
+    public enum FilmGrainLookup { Thin1, Thin2, Medium1, Medium2, Medium3 }
+    public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
     public enum AntialiasingQuality { Low, Medium, High }
 
     public class TonemappingModeParameter : VolumeParameter<TonemappingMode> { public TonemappingModeParameter(TonemappingMode v) : base(v) { } }

@@ -55,12 +55,9 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public void SetTexture(string property, Texture value) => _values[property] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void SetColor(string property, Color value) => _values[property] = value;
         public Color GetColor(string property) => _values.TryGetValue(property, out var v) && v is Color c ? c : default;
         public void SetFloat(string property, float value) => _values[property] = value;
-        public float GetFloat(string property) => _values.TryGetValue(property, out var v) && v is float f ? f : 0f;
     }
 }
 
@@ -76,7 +73,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : MonoBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -90,11 +87,11 @@ namespace TMPro
     using UnityEngine.UI;
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
 
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextOverflowModes { Overflow }
 
     /// <summary>A font asset: a name and the characters it has glyphs for (printable Latin-1 unless given).</summary>
     public class TMP_FontAsset : Object
