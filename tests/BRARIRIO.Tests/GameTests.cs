@@ -95,14 +95,37 @@ sealed class Booted : IDisposable
         b.onClick.Invoke();
     }
 
-    /// <summary>Sends a command from Kaiser Interactive and runs frames until its ack.</summary>
+    /// <summary>Sends a command from Kaiser Interactive and, without running frames while nothing has
+    /// arrived, runs one frame for each message the game's link holds until the command's ack comes.</summary>
     public BridgeMsg Cmd(string json)
     {
         long id = JsonUtility.FromJson<BridgeMsg>(json).id;
         Assert.True(kaiser.SendAsync(json).Result);
         BridgeMsg ack = null;
-        Until(() => { while (fromGame.TryTake(out var m)) if (m.t == "ack" && m.id == id) ack = m; return ack != null; }, "the ack");
-        return ack;
+        bool Acked()
+        {
+            while (kaiser.Received.TryTake(out var raw)) fromGame.Add(JsonUtility.FromJson<BridgeMsg>(raw));
+            var all = new List<BridgeMsg>();
+            while (fromGame.TryTake(out var m)) if (m.t == "ack" && m.id == id) ack = m; else all.Add(m);
+            foreach (var m in all) fromGame.Add(m);
+            return ack != null;
+        }
+        while (true)
+        {
+            Wait(() => Acked() || !director.bridge.Inbox.IsEmpty, "the ack");
+            if (ack != null) return ack;
+            Frames(1);
+        }
+    }
+
+    static void Wait(Func<bool> done, string what)
+    {
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("waited for " + what);
+            Thread.Sleep(1);
+        }
     }
 
     /// <summary>A keyboard plugged in and made current, as the input system has one.</summary>

@@ -216,7 +216,8 @@ public class PlayTests
 
         g.Frames(24, Dt);                                         // 1.2 s
         var shown = g.Texts("Victory");
-        Assert.Contains("TIME 1:02:00    FALLS 3    CAUGHT 2    RUNS COMPLETED 1", shown);
+        var time = System.TimeSpan.FromSeconds(s.runSeconds);          // 3720 s saved, plus the moments played
+        Assert.Contains($"TIME 1:02:{time.Seconds:00}    FALLS 3    CAUGHT 2    RUNS COMPLETED 1", shown);
         Assert.Contains("100 LEVELS", shown);
         Assert.DoesNotContain("MENU", shown);
         g.Frames(120, Dt);                                        // past 7 s

@@ -22,9 +22,11 @@ public class StartAndLinkTests
         Assert.True(Compat.Ok, Compat.Problem);
         Assert.NotNull(Runner.Instance);
         Assert.Contains("ValsaTro Interactive 1.0.0 loaded (game build 26547504, Unity 6000.0.40f1, compatible=True)", w.Log.Since(0));
-        var s = w.State();
-        Assert.True(s.GetProperty("compatPins").GetBoolean());
-        Assert.Equal("26547504", s.GetProperty("build").GetString());
+        // State frames come over the link at least once a second.
+        w.LinkState = default;
+        w.Until(() => w.LinkState.ValueKind == JsonValueKind.Object, "a state frame");
+        Assert.True(w.LinkState.GetProperty("compatPins").GetBoolean());
+        Assert.Equal("26547504", w.LinkState.GetProperty("build").GetString());
     }
 
     [Fact]

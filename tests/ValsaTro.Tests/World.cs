@@ -23,7 +23,8 @@ public sealed class World : IDisposable
     public readonly string Root;
     public readonly CompanionServer Velrabex;
     public readonly LogCapture Log = new LogCapture();
-    public JsonElement LastState;
+    /// <summary>The last state computed by State(), and the last state frame that came over the link.</summary>
+    public JsonElement LastState, LinkState;
     private long _nextId = 1000;
 
     public World()
@@ -78,11 +79,14 @@ public sealed class World : IDisposable
     private void Seen(string raw)
     {
         var e = JsonDocument.Parse(raw).RootElement.Clone();
-        if (e.TryGetProperty("type", out var t) && t.GetString() == "state") LastState = e;
+        if (e.TryGetProperty("type", out var t) && t.GetString() == "state") LinkState = e;
         else if (e.TryGetProperty("t", out var a) && a.GetString() == "ack") _acks[e.GetProperty("id").GetInt64()] = e;
     }
 
-    /// <summary>Sends a command from Velrabex Interactive and runs frames until its ack arrives.</summary>
+    /// <summary>
+    /// Sends a command from Velrabex Interactive and, without running frames while nothing has
+    /// arrived, runs one frame for each message the plug-in's link holds until the command's ack comes.
+    /// </summary>
     public JsonElement Cmd(string op, object args = null, long id = 0)
     {
         if (id == 0) id = Interlocked.Increment(ref _nextId);
@@ -91,17 +95,32 @@ public sealed class World : IDisposable
         _acks.TryRemove(id, out _);
         Assert.True(Velrabex.SendAsync(json).Result, "companion not connected");
         JsonElement ack = default;
-        Until(() => _acks.TryRemove(id, out ack), "the ack of " + op);
-        return ack;
+        bool Acked()
+        {
+            while (Velrabex.Received.TryTake(out var m)) Seen(m);
+            return _acks.TryRemove(id, out ack);
+        }
+        while (true)
+        {
+            Wait(() => Acked() || !Plugin.Link.Inbox.IsEmpty, "the ack of " + op);
+            if (ack.ValueKind == JsonValueKind.Object) return ack;
+            Frames(1);
+        }
     }
 
-    /// <summary>A fresh state frame (sent within a second of game time).</summary>
-    public JsonElement State()
+    private static void Wait(Func<bool> done, string what)
     {
-        LastState = default;
-        Until(() => LastState.ValueKind == JsonValueKind.Object, "a state frame");
-        return LastState;
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("waited for " + what);
+            Thread.Sleep(1);
+        }
     }
+
+    /// <summary>The state frame the plug-in would send now (the link sends this same object).</summary>
+    public JsonElement State() =>
+        LastState = JsonDocument.Parse(JsonSerializer.Serialize(Game.State())).RootElement.Clone();
 
     public string Phase() => State().GetProperty("phase").GetString();
 
