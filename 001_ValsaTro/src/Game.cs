@@ -111,7 +111,13 @@ namespace ValsaTro
             try
             {
                 if (System.IO.File.Exists(RunFile))
-                    return System.Text.Json.JsonSerializer.Deserialize<RunInfo>(System.IO.File.ReadAllText(RunFile));
+                {
+                    var run = System.Text.Json.JsonSerializer.Deserialize<RunInfo>(System.IO.File.ReadAllText(RunFile));
+                    // What the file still has pending reaches the live counters before any SaveRun
+                    // copies them back, so it survives a restart on every path that continues the run.
+                    if (run != null) { _pendingAdd = run.pendingAdd; _pendingRemove = run.pendingRemove; _pendingCredit = run.pendingCredit; }
+                    return run;
+                }
             }
             catch (Exception ex) { Plugin.Log?.LogWarning("run file: " + ex.Message); }
             return null;

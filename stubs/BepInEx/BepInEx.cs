@@ -34,19 +34,14 @@ namespace BepInEx
     public static class Paths
     {
         public static string GameRootPath { get; private set; }
-        public static string BepInExRootPath { get; private set; }
         public static string ConfigPath { get; private set; }
-        public static string PluginPath { get; private set; }
 
         /// <summary>Points every path into a game folder, as BepInEx's preloader does at start.</summary>
         public static void SetGameRoot(string gameRoot)
         {
             GameRootPath = Path.GetFullPath(gameRoot);
-            BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
-            ConfigPath = Path.Combine(BepInExRootPath, "config");
-            PluginPath = Path.Combine(BepInExRootPath, "plugins");
+            ConfigPath = Path.Combine(GameRootPath, "BepInEx", "config");
             Directory.CreateDirectory(ConfigPath);
-            Directory.CreateDirectory(PluginPath);
         }
     }
 }
@@ -77,9 +72,7 @@ namespace BepInEx.Configuration
     {
         public string Section { get; protected set; }
         public string Key { get; protected set; }
-        public string Description { get; protected set; }
         public abstract object BoxedValue { get; set; }
-        internal abstract object DefaultBoxed { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -87,13 +80,10 @@ namespace BepInEx.Configuration
         private readonly ConfigFile _file;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue)
         {
-            _file = file; Section = section; Key = key; Description = description;
-            DefaultValue = defaultValue; _value = defaultValue;
+            _file = file; Section = section; Key = key; _value = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {
@@ -102,21 +92,18 @@ namespace BepInEx.Configuration
         }
 
         public override object BoxedValue { get => _value; set => _value = (T)value; }
-        internal override object DefaultBoxed => DefaultValue;
     }
 
-    /// <summary>A BepInEx .cfg file: sections, commented settings, "Key = Value" lines.</summary>
+    /// <summary>A BepInEx .cfg file: sections and "Key = Value" lines (lines starting with # are skipped).</summary>
     public class ConfigFile
     {
         private readonly string _path;
-        private readonly BepInPlugin _owner;
         private readonly Dictionary<(string, string), string> _orphans = new Dictionary<(string, string), string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
-        public ConfigFile(string path, bool saveOnInit, BepInPlugin owner = null)
+        public ConfigFile(string path, bool saveOnInit)
         {
             _path = path;
-            _owner = owner;
             if (File.Exists(path)) Read();
             else if (saveOnInit) Save();
         }
@@ -139,7 +126,7 @@ namespace BepInEx.Configuration
         {
             var found = _entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Section == section && e.Key == key);
             if (found != null) return found;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue);
             if (_orphans.TryGetValue((section, key), out var text))
             {
                 try { entry.BoxedValue = FromText(text, typeof(T)); } catch { }
@@ -163,12 +150,6 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var sb = new StringBuilder();
-            if (_owner != null)
-            {
-                sb.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
-                sb.AppendLine($"## Plugin GUID: {_owner.GUID}");
-                sb.AppendLine();
-            }
             var keys = _entries.Select(e => (e.Section, e.Key)).ToHashSet();
             foreach (var section in _entries.Select(e => e.Section).Concat(_orphans.Keys.Select(k => k.Item1)).Distinct().OrderBy(s => s, StringComparer.Ordinal))
             {
@@ -176,9 +157,6 @@ namespace BepInEx.Configuration
                 sb.AppendLine();
                 foreach (var e in _entries.Where(e => e.Section == section))
                 {
-                    if (!string.IsNullOrEmpty(e.Description)) sb.AppendLine("## " + e.Description);
-                    sb.AppendLine("# Setting type: " + e.BoxedValue?.GetType().Name);
-                    sb.AppendLine("# Default value: " + ToText(e.DefaultBoxed));
                     sb.AppendLine($"{e.Key} = {ToText(e.BoxedValue)}");
                     sb.AppendLine();
                 }
@@ -205,7 +183,7 @@ namespace BepInEx.Unity.IL2CPP
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
             Log = new ManualLogSource(info?.Name ?? GetType().Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (info?.GUID ?? GetType().Name) + ".cfg"), false, info);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (info?.GUID ?? GetType().Name) + ".cfg"), false);
         }
 
         public abstract void Load();
@@ -214,8 +192,6 @@ namespace BepInEx.Unity.IL2CPP
     /// <summary>Finds the [BepInPlugin] classes of the plug-in assemblies, builds each and calls Load().</summary>
     public static class IL2CPPChainloader
     {
-        public static readonly List<BasePlugin> Plugins = new List<BasePlugin>();
-
         public static void LoadPlugins(IEnumerable<Assembly> assemblies)
         {
             var log = new ManualLogSource("BepInEx");
@@ -227,9 +203,7 @@ namespace BepInEx.Unity.IL2CPP
                     log.LogInfo($"Loading [{info.Name} {info.Version}]");
                     try
                     {
-                        var plugin = (BasePlugin)Activator.CreateInstance(type);
-                        Plugins.Add(plugin);
-                        plugin.Load();
+                        ((BasePlugin)Activator.CreateInstance(type)).Load();
                     }
                     catch (Exception e) { log.LogError($"Error loading [{info.Name}]: {(e.InnerException ?? e)}"); }
                 }

@@ -111,13 +111,8 @@ namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector
     {
-        private static readonly HashSet<System.Type> Registered = new HashSet<System.Type>();
-
-        /// <summary>Records the type; the stand-in runtime can create any managed type already.</summary>
-        public static void RegisterTypeInIl2Cpp<T>() where T : class
-        {
-            lock (Registered) Registered.Add(typeof(T));
-        }
+        /// <summary>Nothing to do: the stand-in runtime can create any managed type already.</summary>
+        public static void RegisterTypeInIl2Cpp<T>() where T : class { }
     }
 }
 

@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace TwoPixels.Ball
 {
-    public enum BallDepositChannel { HandVacuum, Pit }
+    public enum BallDepositChannel { HandVacuum }
 
     /// <summary>A live ball: a GameObject with a collider and a body, standing for a spot.</summary>
     public class Ball : MonoBehaviour

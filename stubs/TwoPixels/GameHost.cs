@@ -31,7 +31,8 @@ namespace TwoPixels.StandIn
         public const string Help =
             "in the menu:  new <slot 1-3> [monsters|cozy] | continue <slot> | slots | quit\n" +
             "in a game:    menu | save | status | tp <roomId> | sprint | caught [killer]\n" +
-            "              vacuum on|off | collect [n] (this room, default 10) | deposit (into the pits)";
+            "              vacuum on|off | collect [n] (this room, default 10) | deposit (into the pits)\n" +
+            "anywhere:     texts (the words on screen, one text a line)";
 
         public static void Boot(string gameRoot, IEnumerable<Assembly> plugins)
         {
@@ -97,6 +98,7 @@ namespace TwoPixels.StandIn
                     case "tp": return Teleport(rest);
                     case "status": return Status();
                     case "slots": return Slots();
+                    case "texts": return Texts();
                     case "quit":
                         Application.Quit();
                         return "bye";
@@ -104,6 +106,18 @@ namespace TwoPixels.StandIn
                 }
             }
             catch (Exception e) { return "error: " + e.Message; }
+        }
+
+        /// <summary>The active TextMeshPro texts that show (not blank, not faded out), one a line.</summary>
+        private static string Texts()
+        {
+            var lines = new List<string>();
+            foreach (var o in UnityEngine.Object.FindObjectsOfType(Il2CppInterop.Runtime.Il2CppType.Of<TMPro.TMP_Text>(), false))
+            {
+                var t = o.TryCast<TMPro.TMP_Text>();
+                if (!string.IsNullOrWhiteSpace(t.text) && t.color.a > 0.01f) lines.Add(t.text.Replace("\n", " / "));
+            }
+            return lines.Count == 0 ? "(no text on screen)" : string.Join("\n", lines);
         }
 
         private static string Start(string[] words, bool fresh)

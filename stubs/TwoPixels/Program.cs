@@ -18,7 +18,6 @@ namespace TwoPixels.StandIn
         public static int Main(string[] args)
         {
             string root = "./game";
-            int fps = 60;
             bool exitOnEof = false;
             var paths = new List<string>();
             for (int i = 0; i < args.Length; i++)
@@ -27,11 +26,10 @@ namespace TwoPixels.StandIn
                 {
                     case "--root" when i + 1 < args.Length: root = args[++i]; break;
                     case "--plugin" when i + 1 < args.Length: paths.Add(args[++i]); break;
-                    case "--fps" when i + 1 < args.Length: fps = Math.Max(1, int.Parse(args[++i])); break;
                     case "--exit-on-eof": exitOnEof = true; break;
-                    default:
-                        Console.Error.WriteLine("usage: TwoPixels [--root <dir>] [--plugin <path.dll>]... [--fps <n>] [--exit-on-eof]");
-                        return 2;
+                    // Arguments the game does not know stay on the command line for the plug-ins
+                    // (e.g. -velrabex-port N -velrabex-token T).
+                    default: break;
                 }
             }
 
@@ -69,7 +67,7 @@ namespace TwoPixels.StandIn
             }) { IsBackground = true, Name = "stdin" };
             input.Start();
 
-            PlayerLoop.Run(fps);
+            PlayerLoop.Run();
             return 0;
         }
     }

@@ -31,7 +31,7 @@ namespace UnityEngine
     }
 
     public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightShadows { None, Soft }
 
     public sealed class Light : Behaviour
     {
@@ -66,7 +66,7 @@ namespace UnityEngine
         public int height;
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, Windowed }
 
     public static class Screen
     {

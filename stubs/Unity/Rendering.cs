@@ -51,7 +51,7 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public enum SkinQuality { Auto, Bone1, Bone2 }
+    public enum SkinQuality { Auto, Bone2 }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -101,7 +101,7 @@ namespace UnityEngine.Rendering
     public enum DefaultReflectionMode { Skybox }
     public enum ReflectionProbeClearFlags { Skybox = 1 }
     public enum ReflectionProbeMode { Baked, Realtime }
-    public enum ReflectionProbeRefreshMode { OnAwake, EveryFrame, ViaScripting }
+    public enum ReflectionProbeRefreshMode { OnAwake, ViaScripting }
     public enum ReflectionProbeTimeSlicingMode { AllFacesAtOnce }
 
     public class RenderPipelineAsset : ScriptableObject { }
@@ -149,10 +149,10 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum TonemappingMode { None, Neutral, ACES }
-    public enum FilmGrainLookup { Thin1, Thin2, Medium1, Medium2, Medium3 }
+    public enum TonemappingMode { None, ACES }
+    public enum FilmGrainLookup { Thin1, Medium3 }
     public enum AntialiasingMode { None, FastApproximateAntialiasing, SubpixelMorphologicalAntiAliasing }
-    public enum AntialiasingQuality { Low, Medium, High }
+    public enum AntialiasingQuality { High }
 
     public class TonemappingModeParameter : VolumeParameter<TonemappingMode> { public TonemappingModeParameter(TonemappingMode v) : base(v) { } }
     public class FilmGrainLookupParameter : VolumeParameter<FilmGrainLookup> { public FilmGrainLookupParameter(FilmGrainLookup v) : base(v) { } }

@@ -1,14 +1,15 @@
 /*
  * STAND-IN for the Unity engine: canvases, shaders (property ids), materials, UI graphics and TextMeshPro. Nothing is drawn;
- * every value set is stored and reads back, and a text's preferred width follows its length and
- * font size so layout code that shrinks wide text has something to measure.
+ * every value set is stored and reads back (a graphic's and a text's values also through a wrapper
+ * of its pointer), and a text's preferred width follows its length and font size so layout code
+ * that shrinks wide text has something to measure.
  */
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     public class Canvas : Behaviour
     {
@@ -65,11 +66,18 @@ namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour
     {
-        public virtual Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
+        public Graphic() { color = Color.white; raycastTarget = true; }
+        public Graphic(IntPtr pointer) : base(pointer) { }
+
+        public virtual Color color { get => Get<Color>(); set => Set(value); }
+        public bool raycastTarget { get => Get<bool>(); set => Set(value); }
     }
 
-    public class MaskableGraphic : Graphic { }
+    public class MaskableGraphic : Graphic
+    {
+        public MaskableGraphic() { }
+        public MaskableGraphic(IntPtr pointer) : base(pointer) { }
+    }
 
     public class CanvasScaler : MonoBehaviour
     {
@@ -118,20 +126,35 @@ namespace TMPro
 
     public class TMP_Text : MaskableGraphic
     {
-        private Material _fontMaterial;
+        public TMP_Text()
+        {
+            text = "";
+            fontSize = 36f;
+            alignment = TextAlignmentOptions.TopLeft;
+            enableWordWrapping = true;
+        }
 
-        public TMP_FontAsset font { get; set; }
-        public string text { get; set; } = "";
-        public float fontSize { get; set; } = 36f;
-        public FontStyles fontStyle { get; set; }
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public bool enableWordWrapping { get; set; } = true;
-        public TextOverflowModes overflowMode { get; set; }
-        public float outlineWidth { get; set; }
-        public Color32 outlineColor { get; set; }
+        public TMP_Text(IntPtr pointer) : base(pointer) { }
+
+        public TMP_FontAsset font { get => Get<TMP_FontAsset>(); set => Set(value); }
+        public string text { get => Get<string>(); set => Set(value); }
+        public float fontSize { get => Get<float>(); set => Set(value); }
+        public FontStyles fontStyle { get => Get<FontStyles>(); set => Set(value); }
+        public TextAlignmentOptions alignment { get => Get<TextAlignmentOptions>(); set => Set(value); }
+        public bool enableWordWrapping { get => Get<bool>(); set => Set(value); }
+        public TextOverflowModes overflowMode { get => Get<TextOverflowModes>(); set => Set(value); }
+        public float outlineWidth { get => Get<float>(); set => Set(value); }
+        public Color32 outlineColor { get => Get<Color32>(); set => Set(value); }
 
         /// <summary>This text's own material instance, made on first use.</summary>
-        public Material fontMaterial => _fontMaterial ??= new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "TMP material" };
+        public Material fontMaterial
+        {
+            get
+            {
+                if (Get<Material>() == null) Set(new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "TMP material" });
+                return Get<Material>();
+            }
+        }
 
         public float alpha
         {
@@ -144,5 +167,9 @@ namespace TMPro
         public void ForceMeshUpdate() { }
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshProUGUI : TMP_Text
+    {
+        public TextMeshProUGUI() { }
+        public TextMeshProUGUI(IntPtr pointer) : base(pointer) { }
+    }
 }

@@ -37,6 +37,12 @@ public class RunTests
         Assert.Equal(2, s.GetProperty("slot").GetInt32());
         Assert.Equal("cozy", s.GetProperty("mode").GetString());
         Assert.True(s.GetProperty("totalOnMap").GetInt64() > 0);
+        // Once enforced, the hand vacuum's skills stand at their maximum, and its carry capacity follows them.
+        w.Frames(12);
+        var skills = UnityEngine.Object.FindAnyObjectByType<TwoPixels.Services.Skill.SkillService>().Skills;
+        Assert.All(skills.Where(k => k.ToolId == TwoPixels.Player.ToolIds.HandVacuum), k => Assert.Equal(k.MaxLevel, k.Level));
+        Assert.Equal(0, skills.First(k => k.ToolId == TwoPixels.Player.ToolIds.Flashlight).Level);
+        Assert.Matches("carrying \\d+/70,", GameHost.Do("status"));
 
         w.Cmd("add_balls", new { n = 10, show = false });
         Assert.Equal("resetting", w.Cmd("reset_run").GetProperty("error").GetString());
