@@ -64,7 +64,7 @@ namespace UnityEngine
             Time.time += Time.deltaTime;
             Time.smoothDeltaTime = Time.frameCount == 0 ? Time.deltaTime : Time.smoothDeltaTime * 0.8f + Time.deltaTime * 0.2f;
             Time.frameCount++;
-            while (Posted.TryDequeue(out var a))
+            for (int queued = Posted.Count; queued > 0 && Posted.TryDequeue(out var a); queued--)
             {
                 try { a(); } catch (Exception e) { Debug.LogException(e); }
             }
