@@ -94,8 +94,22 @@ namespace UnityEngine.UI
         public RectTransform handleRect { get; set; }
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
-        public float value { get; private set; }
-        public void SetValueWithoutNotify(float input) => value = Mathf.Clamp(input, minValue, maxValue);
+        private float _value;
+
+        /// <summary>Set as dragging the handle sets it: kept in range, and onValueChanged runs when it changes.</summary>
+        public float value
+        {
+            get => _value;
+            set
+            {
+                float v = Mathf.Clamp(value, minValue, maxValue);
+                if (v == _value) return;
+                _value = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+
+        public void SetValueWithoutNotify(float input) => _value = Mathf.Clamp(input, minValue, maxValue);
     }
 
     public abstract class BaseMeshEffect : MonoBehaviour { }
