@@ -636,7 +636,7 @@ namespace UnityEngine
 
         public static string unityVersion => "6000.0.40f1";
         public static bool isEditor => false;
-        public static bool isBatchMode => true;
+        public static bool isBatchMode => false;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
 
