@@ -1,8 +1,8 @@
 /*
  * STAND-IN for the Unity engine: audio (sources, listener), animation (Animator, controllers), particle
  * systems with their modules, gradients and curves, and the UnityEngine.Audio and UnityEngine.SceneManagement
- * namespaces. Nothing sounds, animates or emits: values set are stored, an AudioSource counts its Play calls
- * and reports isPlaying false (no time passes inside a sound).
+ * namespaces. Nothing sounds, animates or emits: values set are stored, and an AudioSource plays from Play
+ * until Stop or, unless it loops, until its clip's length has passed.
  */
 using System.Collections.Generic;
 
@@ -23,12 +23,12 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public float time { get; set; }
-        public bool isPlaying => false;
+        private bool _playing;
+        private float _playedAt;
+        public bool isPlaying => _playing && clip != null && (loop || Time.unscaledTime - _playedAt < clip.length);
 
-        /// <summary>How many times Play was called (a host can see that a sound was started).</summary>
-        public int plays { get; private set; }
-        public void Play() { plays++; time = 0f; }
-        public void Stop() { time = 0f; }
+        public void Play() { _playing = true; _playedAt = Time.unscaledTime; time = 0f; }
+        public void Stop() { _playing = false; time = 0f; }
     }
 
     public sealed class AudioListener : Behaviour { }

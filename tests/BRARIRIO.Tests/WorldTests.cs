@@ -301,8 +301,7 @@ public class WorldTests
         w.voice.Soon(false);
         Assert.True(w.Run(8f, () => w.monster.ReadyToSpeak));
         w.Run(1f / 60f);
-        Assert.Equal(1, source.plays);
-        Assert.NotNull(source.clip);
+        Assert.True(source.isPlaying);
         Assert.InRange(source.volume, 0.3f, 0.5f);   // the voice category, not the monster's or the master's
         float t0 = Time.time;
         Assert.True(w.Run(3f, () => !w.monster.Calling));
