@@ -306,8 +306,8 @@ namespace BRARIRIO
             inWater = true;
             grounded = false;
             _carry = null;
-            velocity = new Vector3(velocity.x * 0.35f, Mathf.Max(velocity.y * 0.25f, -3f), velocity.z * 0.35f);
             OnWaterContact?.Invoke(new Vector3(transform.position.x, waterLevel, transform.position.z));
+            velocity = new Vector3(velocity.x * 0.35f, Mathf.Max(velocity.y * 0.25f, -3f), velocity.z * 0.35f);
         }
 
         void TickWater(float dt, Vector3 wish, PlayerIntent i)
