@@ -1,11 +1,3 @@
-/*
- * Runs a background thread that takes the port and token from the command line, connects a
- * WebSocket on the loopback address, and requires Kaiser Interactive to return a SHA-256 proof built
- * from the token and a fresh nonce. After that proof, incoming messages are parsed into Inbox as
- * BridgeMsg for the main thread to drain, next to the link's own "_connected", "_disconnected" and
- * "_invalid" entries, and Send queues messages that a sender task writes out. After any failure or
- * close the loop reconnects with a growing delay until Stop.
- */
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -21,8 +13,12 @@ namespace BRARIRIO
 {
     /// <summary>
     /// Talks to Kaiser Interactive. Its launcher passes -kaiser-port N -kaiser-token T; without them
-    /// the game runs alone and the menu shows that it waits. Connecting requires proving possession of
-    /// the token. Then: commands from Kaiser Interactive in, acks, events and state out.
+    /// the game runs alone and the menu shows that it waits. A background thread connects a WebSocket on
+    /// the loopback address and requires Kaiser Interactive to return a SHA-256 proof built from the token
+    /// and a fresh nonce. After that proof, commands come in: parsed into Inbox as BridgeMsg for the main
+    /// thread to drain, next to the link's own "_connected", "_disconnected" and "_invalid" entries; acks,
+    /// events and state go out: Send queues them for a sender task to write. After any failure or close
+    /// the loop reconnects with a growing delay until Stop.
     /// </summary>
     public sealed class KaiserBridge
     {
