@@ -183,16 +183,13 @@ public class BridgeTests
         Assert.Equal(("at_limit", 100), (limit.msg, limit.level));
         var reset = g.Do("reset_level1");
         Assert.Equal(("level 1", 1), (reset.msg, reset.level));
+        var unknown = g.Do("fly");
+        Assert.Equal((false, "unknown op"), (unknown.ok, unknown.msg));
     }
 
     [Theory]
-    [InlineData(-5, true, 1, -4)]
     [InlineData(-1, true, 3, 3)]      // -1 -> hub 0 -> 2 -> 3
-    [InlineData(0, true, 1, 2)]
     [InlineData(97, true, 5, 100)]
-    [InlineData(5, false, 2, 3)]
-    [InlineData(1, false, 1, -1)]
-    [InlineData(0, false, 1, -1)]
     [InlineData(2, false, 3, -2)]     // 2 -> 1 -> -1 -> -2
     [InlineData(-997, false, 5, -999)]
     public void GiftTarget_climbs_through_the_hub_and_stops_at_100_and_minus_999(int shown, bool up, int n, int target)

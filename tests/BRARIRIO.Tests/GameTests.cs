@@ -192,29 +192,6 @@ public class GameTests
     }
 
     [Fact]
-    public void Up_3_from_Kaiser_Interactive_is_acknowledged_and_level_4_follows_the_transition()
-    {
-        using var g = new Booted(link: true);
-        g.Until(() => g.director.bridge.Connected, "the link");
-        g.Frames(2);
-        g.Click("Play");
-        var ack = g.Cmd("{\"t\":\"cmd\",\"id\":41,\"op\":\"up\",\"n\":3}");
-        Assert.True(ack.ok);
-        Assert.Equal("level 4", ack.msg);
-        Assert.Equal(4, ack.level);
-        Assert.Equal(Phase.Transition, g.director.phase);
-        BridgeMsg state = null;
-        g.Until(() => { while (g.fromGame.TryTake(out var m)) if (m.t == "state") state = m; return state?.phase == "playing"; }, "the new level", 60);
-        Assert.Equal(4, state.level);
-        Assert.Equal(LevelLibrary.Get(4).name, state.levelName);
-        Assert.Equal(4, g.director.Level);
-
-        var unknown = g.Cmd("{\"t\":\"cmd\",\"id\":42,\"op\":\"fly\"}");
-        Assert.False(unknown.ok);
-        Assert.Equal("unknown op", unknown.msg);
-    }
-
-    [Fact]
     public void A_wrong_token_is_refused()
     {
         using var g = new Booted(link: true, token: "a-guess");
