@@ -28,6 +28,9 @@ sealed class Booted : IDisposable
     /// <summary>CommandLine's copy of the process arguments, set as the player's command line would be.</summary>
     static readonly FieldInfo Args = typeof(CommandLine).GetField("_args", BindingFlags.NonPublic | BindingFlags.Static);
 
+    /// <summary>The player example, whose Do takes a typed line and whose Keys is the keyboard it presses.</summary>
+    static readonly System.Type Player = System.Type.GetType("Player, BRARIRIO.Player", true);
+
     public Booted(bool dev = false, bool link = false, string token = "kaiser-secret")
         : this(Path.Combine(Path.GetTempPath(), "braririo-game-" + Guid.NewGuid().ToString("N")), link, token, dev ? new[] { "-braririo-dev" } : new string[0]) { }
 
@@ -86,6 +89,13 @@ sealed class Booted : IDisposable
             Frames(1);
             Thread.Sleep(1);
         }
+    }
+
+    /// <summary>Types a line into the player example: its keyboard made current, the line posted as its input thread posts it.</summary>
+    public void Type(string line)
+    {
+        UnityEngine.InputSystem.Keyboard.MakeCurrent((UnityEngine.InputSystem.Keyboard)Player.GetField("Keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        PlayerLoop.Post(() => Player.GetMethod("Do", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { line }));
     }
 
     public void Click(string label)

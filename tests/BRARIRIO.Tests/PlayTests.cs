@@ -284,35 +284,34 @@ public class PlayTests
         Assert.Equal(0, Store.Save.falls);
     }
 
-    // J8
+    // J8, typed into the player example: a tap lasts two 60 fps frames, a hold its seconds more
     [Fact]
     public void Esc_PausesAndResumes_CtrlR_Restarts_AndPauseQuitsToTheMenu()
     {
         using var g = new Booted();
-        var kb = g.Keys();
         var d = g.director;
         g.Frames(2);
-        g.Click("Play");
+        g.Type("click play");
         g.Frames(5, Dt);
         var p = d.player;
         var spawn = LevelLibrary.Get(1).SpawnPoint;
 
-        kb.escapeKey.Press(); g.Frames(1); kb.escapeKey.Release();
+        g.Type("tap esc"); g.Frames(3);
         Assert.Equal(Phase.Paused, d.phase);
         Assert.Contains("PAUSED", g.Texts("Pause"));
-        g.Hold(0.5f, kb.wKey);                                    // nothing moves while paused
+        g.Type("hold w 0.5"); g.Frames(33, 1f / 60f);            // nothing moves while paused
         Assert.True(Flat(p.transform.position, spawn) < 0.01f);
-        kb.escapeKey.Press(); g.Frames(1); kb.escapeKey.Release();
+        g.Type("tap esc"); g.Frames(3);
         Assert.Equal(Phase.Playing, d.phase);
         Assert.Empty(g.Texts("Pause"));
 
-        g.Hold(0.3f, kb.wKey);
+        g.Type("hold w 0.3"); g.Frames(21, 1f / 60f);
         Assert.True(Flat(p.transform.position, spawn) > 1f);
-        kb.leftCtrlKey.Press(); kb.rKey.Press(); g.Frames(1); kb.rKey.Release(); kb.leftCtrlKey.Release();
+        g.Type("tap ctrl+r"); g.Frames(3);
         Assert.True(Flat(p.transform.position, spawn) < 0.01f);
 
-        kb.escapeKey.Press(); g.Frames(1); kb.escapeKey.Release();
-        g.Click("Quit to menu");
+        g.Type("tap esc"); g.Frames(3);
+        g.Type("click quit to menu");
         g.Frames(1);
         Assert.Equal(Phase.Menu, d.phase);
         Assert.Contains("CONTINUE", g.Texts("Menu"));
@@ -320,32 +319,36 @@ public class PlayTests
         Assert.Empty(g.Texts("Pause"));
     }
 
-    // J9 and J26
+    // J9 and J26, typed into the player example
     [Fact]
-    public void SettingsScreen_ChangesFovAndAmbience_AppliedToCameraAndAudio_AndSavedToSettingsJson()
+    public void SettingsScreen_ChangesFovAmbienceAndDisplayMode_AppliedToCameraAudioAndScreen_AndSavedToSettingsJson()
     {
         using var g = new Booted();
-        var kb = g.Keys();
         g.Frames(2);
         var wind = GameAudio.I.transform.Find("loop_amb_wind").GetComponent<AudioSource>();
         g.Frames(60, Dt);
         Assert.Equal(0.85f * 0.9f * 0.55f, wind.volume, 2);      // ambience x master x the wind's share
         Assert.Equal(80f, g.director.cam.fieldOfView, 1);
 
-        g.Click("Settings");
+        g.Type("click settings");
+        g.Frames(1);
         Assert.Contains("SETTINGS", g.Texts("SettingsHost"));
         Assert.Empty(g.Texts("Menu"));
-        g.Slide("FIELD OF VIEW", 100.3f);
-        g.Slide("AMBIENCE", 0.2f);
+        g.Type("slide field of view 100.3");
+        g.Type("slide ambience 0.2");
+        g.Type("click display mode >");                          // borderless to windowed
+        g.Frames(1);
         Assert.Contains("100", g.Texts("SettingsHost"));
         Assert.Contains("20%", g.Texts("SettingsHost"));
+        Assert.Contains("WINDOWED", g.Texts("SettingsHost"));
         g.Frames(60, Dt);
         Assert.Equal(100f, g.director.cam.fieldOfView, 1);
         Assert.Equal(0.2f * 0.9f * 0.55f, wind.volume, 2);
+        Assert.Equal((1440, 810), (Screen.width, Screen.height));   // a window of 75% of the display
         var saved = JsonUtility.FromJson<GameSettings>(File.ReadAllText(Path.Combine(AtomicFile.Dir, Store.SettingsFile)));
-        Assert.Equal((100f, 0.2f), (saved.fov, saved.ambientVolume));
+        Assert.Equal((100f, 0.2f, 2), (saved.fov, saved.ambientVolume, saved.displayMode));
 
-        kb.escapeKey.Press(); g.Frames(1); kb.escapeKey.Release();   // Esc closes the settings first
+        g.Type("tap esc"); g.Frames(3);                          // Esc closes the settings first
         Assert.Empty(g.Texts("SettingsHost"));
         Assert.Contains("PLAY", g.Texts("Menu"));
     }

@@ -123,9 +123,11 @@ public class WorldTests
         Assert.InRange(w.player.transform.position.y, start.top.y - 0.05f, start.top.y + 0.1f);
 
         Vector3 splash = default;
-        w.player.OnWaterContact += p => splash = p;
+        float impact = 0f;
+        w.player.OnWaterContact += p => { splash = p; impact = -w.player.velocity.y; };
         w.stick.move = new Vector2(0, -1);   // backwards, away from the route
         Assert.True(w.Run(5f, () => w.player.inWater));
+        Assert.True(impact > 3f, $"the splash is sized from {impact} m/s");   // the speed of the fall: a big splash
         Assert.True(Flat(splash - start.top).magnitude > 2.4f);   // beyond the 5 m pad's half width
         Assert.Equal(w.player.waterLevel, splash.y);
     }
