@@ -146,14 +146,6 @@ sealed class Booted : IDisposable
         return kb;
     }
 
-    /// <summary>Holds the keys down for the given seconds of 1/20 s frames, then lets go.</summary>
-    public void Hold(float seconds, params UnityEngine.InputSystem.Controls.KeyControl[] keys)
-    {
-        foreach (var k in keys) k.Press();
-        Frames(Mathf.RoundToInt(seconds * 20f), 1f / 20f);
-        foreach (var k in keys) k.Release();
-    }
-
     /// <summary>The texts the UI shows now, optionally on one screen (Menu, HUD, Pause, Victory, SettingsHost).</summary>
     public string[] Texts(string screen = null)
     {
