@@ -100,13 +100,7 @@ namespace UnityEngine.UI
         public float value
         {
             get => _value;
-            set
-            {
-                float v = Mathf.Clamp(value, minValue, maxValue);
-                if (v == _value) return;
-                _value = v;
-                onValueChanged.Invoke(v);
-            }
+            set { float v = Mathf.Clamp(value, minValue, maxValue); if (v != _value) { _value = v; onValueChanged.Invoke(v); } }
         }
 
         public void SetValueWithoutNotify(float input) => _value = Mathf.Clamp(input, minValue, maxValue);
