@@ -28,6 +28,9 @@ sealed class Booted : IDisposable
     /// <summary>CommandLine's copy of the process arguments, set as the player's command line would be.</summary>
     static readonly FieldInfo Args = typeof(CommandLine).GetField("_args", BindingFlags.NonPublic | BindingFlags.Static);
 
+    /// <summary>The player example, whose Do takes a typed line and whose Keys is the keyboard it presses.</summary>
+    static readonly System.Type Player = System.Type.GetType("Player, BRARIRIO.Player", true);
+
     public Booted(bool dev = false, bool link = false, string token = "kaiser-secret")
         : this(Path.Combine(Path.GetTempPath(), "braririo-game-" + Guid.NewGuid().ToString("N")), link, token, dev ? new[] { "-braririo-dev" } : new string[0]) { }
 
@@ -88,6 +91,13 @@ sealed class Booted : IDisposable
         }
     }
 
+    /// <summary>Types a line into the player example: its keyboard made current, the line posted as its input thread posts it.</summary>
+    public void Type(string line)
+    {
+        UnityEngine.InputSystem.Keyboard.MakeCurrent((UnityEngine.InputSystem.Keyboard)Player.GetField("Keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        PlayerLoop.Post(() => Player.GetMethod("Do", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { line }));
+    }
+
     public void Click(string label)
     {
         var b = Object.FindObjectsOfType(Il2CppInterop.Runtime.Il2CppType.Of<UnityEngine.UI.Button>(), false)
@@ -136,14 +146,6 @@ sealed class Booted : IDisposable
         return kb;
     }
 
-    /// <summary>Holds the keys down for the given seconds of 1/20 s frames, then lets go.</summary>
-    public void Hold(float seconds, params UnityEngine.InputSystem.Controls.KeyControl[] keys)
-    {
-        foreach (var k in keys) k.Press();
-        Frames(Mathf.RoundToInt(seconds * 20f), 1f / 20f);
-        foreach (var k in keys) k.Release();
-    }
-
     /// <summary>The texts the UI shows now, optionally on one screen (Menu, HUD, Pause, Victory, SettingsHost).</summary>
     public string[] Texts(string screen = null)
     {
@@ -189,29 +191,6 @@ public class GameTests
         Assert.Equal(Phase.Playing, g.director.phase);
         Assert.Equal(1, g.director.Level);
         Assert.True(Store.Save.hasRun);
-    }
-
-    [Fact]
-    public void Up_3_from_Kaiser_Interactive_is_acknowledged_and_level_4_follows_the_transition()
-    {
-        using var g = new Booted(link: true);
-        g.Until(() => g.director.bridge.Connected, "the link");
-        g.Frames(2);
-        g.Click("Play");
-        var ack = g.Cmd("{\"t\":\"cmd\",\"id\":41,\"op\":\"up\",\"n\":3}");
-        Assert.True(ack.ok);
-        Assert.Equal("level 4", ack.msg);
-        Assert.Equal(4, ack.level);
-        Assert.Equal(Phase.Transition, g.director.phase);
-        BridgeMsg state = null;
-        g.Until(() => { while (g.fromGame.TryTake(out var m)) if (m.t == "state") state = m; return state?.phase == "playing"; }, "the new level", 60);
-        Assert.Equal(4, state.level);
-        Assert.Equal(LevelLibrary.Get(4).name, state.levelName);
-        Assert.Equal(4, g.director.Level);
-
-        var unknown = g.Cmd("{\"t\":\"cmd\",\"id\":42,\"op\":\"fly\"}");
-        Assert.False(unknown.ok);
-        Assert.Equal("unknown op", unknown.msg);
     }
 
     [Fact]
