@@ -30,7 +30,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Directional, Point }
     public enum LightShadows { None, Soft }
 
     public sealed class Light : Behaviour

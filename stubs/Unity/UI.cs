@@ -151,8 +151,9 @@ namespace TMPro
         {
             get
             {
-                if (Get<Material>() == null) Set(new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "TMP material" });
-                return Get<Material>();
+                var m = Get<Material>();
+                if (m == null) Set(m = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "TMP material" });
+                return m;
             }
         }
 
