@@ -220,11 +220,11 @@ namespace ValsaTro
                     Plugin.Log.LogInfo($"Connected to Velrabex Interactive on 127.0.0.1:{port}");
                     try { OnConnected?.Invoke(); } catch { }
 
-                    // The 200 ms take timeout lets the sender notice _stop or a closed socket even
-                    // when nothing is queued.
+                    // The 200 ms take timeout lets the sender notice _stop, the session's end (Connected
+                    // cleared) or a closed socket even when nothing is queued.
                     var sender = Task.Run(async () =>
                     {
-                        while (!_stop && ws.State == WebSocketState.Open)
+                        while (!_stop && Connected && ws.State == WebSocketState.Open)
                         {
                             string m;
                             if (_outbox.TryTake(out m, 200)) await SendRaw(ws, m);
@@ -244,8 +244,8 @@ namespace ValsaTro
                     }
                     finally
                     {
-                        // Clearing Connected first stops Send from queueing while the sender is
-                        // awaited; its exceptions are ignored because the session is over anyway.
+                        // Clearing Connected first stops Send from queueing and ends the sender, which is
+                        // then awaited; its exceptions are ignored because the session is over anyway.
                         Connected = false;
                         Status = "disconnected";
                         Plugin.Log.LogWarning("Velrabex Interactive link closed");

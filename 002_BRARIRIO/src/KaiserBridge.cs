@@ -136,7 +136,7 @@ namespace BRARIRIO
 
                 var sender = Task.Run(async () =>
                 {
-                    while (!_stop && ws.State == WebSocketState.Open)
+                    while (!_stop && Connected && ws.State == WebSocketState.Open)
                     {
                         string m;
                         if (_outbox.TryTake(out m, 200)) await SendRaw(ws, m);

@@ -113,6 +113,16 @@ public class BridgeTests
         Assert.Equal(("state", "playing"), (again.t, again.phase));
     }
 
+    [Fact]
+    public void A_message_over_the_limit_ends_the_session_and_the_link_connects_again()
+    {
+        using var g = Kaiser.Linked(play: false);
+        g.Send("saveme_start", ",\"total\":30,\"image\":\"" + new string('A', KaiserBridge.MaxMessage) + "\"");
+        g.Until(() => { lock (g.notes) return g.notes.Count(n => n.StartsWith("game connected")) == 2; }, "a new hello", 15);
+        g.Until(() => g.director.bridge.Connected, "the link");
+        Assert.True(g.Do("ping").ok);
+    }
+
     // ---------- J13: bridge commands ----------
 
     [Fact]

@@ -52,6 +52,22 @@ public class StartAndLinkTests
     }
 
     [Fact]
+    public void A_message_over_the_limit_ends_the_session_and_the_link_connects_again()
+    {
+        int hellos = 0, mark = w.Log.Mark;
+        Action<string> seen = n => { if (n.StartsWith("game connected")) hellos++; };
+        w.Velrabex.Note += seen;
+        try
+        {
+            Assert.True(w.Velrabex.SendAsync(JsonSerializer.Serialize(new { t = "cmd", id = 1, op = "notify_preview", text = new string('x', Link.MaxMessage) })).Result);
+            w.Until(() => hellos == 1 && Plugin.Link.Connected, "a new hello");
+        }
+        finally { w.Velrabex.Note -= seen; }
+        Assert.Contains("not connected: message too large", w.Log.Since(mark));
+        Assert.True(w.Cmd("ping").GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
     public void Ping_is_answered_and_a_repeated_id_gets_the_cached_ack_without_running_again()
     {
         var pong = w.Cmd("ping");
