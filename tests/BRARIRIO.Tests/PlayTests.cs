@@ -263,10 +263,8 @@ public class PlayTests
         Assert.False(p.inWater || d.monster.Hunting || d.jumpscare.active);
         Assert.Equal(0f, PostFX.I.danger);
         Assert.Equal((1, 1), (Store.Save.falls, Store.Save.deaths));
-        g.Frames(12, Dt);
-        BridgeMsg state = null;
-        while (g.fromGame.TryTake(out var m)) if (m.t == "state") state = m;
-        Assert.Equal((1, 1, "playing"), (state.falls, state.deaths, state.phase));
+        var state = g.Next(m => m.t == "state" && m.phase == "playing" && m.deaths > 0, "the state after the respawn");
+        Assert.Equal((1, 1), (state.falls, state.deaths));
     }
 
     // J7
