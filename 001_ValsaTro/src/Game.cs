@@ -928,6 +928,7 @@ namespace ValsaTro
         {
             int quota = Math.Min(_pendingRemove, RemovePerFrame);
             int removed = 0;
+            bool skipped = false;
             foreach (var (room, s) in RemovalCandidates())
             {
                 if (removed >= quota) break;
@@ -936,8 +937,8 @@ namespace ValsaTro
                 if (b != null && (bool)b)
                 {
                     // While the vacuum is sucking, live balls are skipped and only dormant spots
-                    // are removed.
-                    if (_vacuumBusy) continue;
+                    // are removed; the skipped ones stay pending.
+                    if (_vacuumBusy) { skipped = true; continue; }
                     Balls.RemoveActive(b);
                     Balls.ReleaseBallInstance(b);
                     s._Instance_k__BackingField = null;
@@ -950,9 +951,10 @@ namespace ValsaTro
             // Keeps every Spots list limited to uncollected spots. DropNow, SweepExtras and the
             // counts derived from Spots rely on that.
             foreach (var e in _extras.Values) e.Spots.RemoveAll(x => x == null || x.IsCollected);
-            // A pass that finds nothing to remove drops the whole pending amount. Otherwise, with
-            // 1,000 pending and 400 removed, 600 stay pending and 400 are added to credits.
-            if (removed == 0)
+            // A pass that finds nothing to remove, not even a live ball the vacuum holds back, drops the
+            // whole pending amount. Otherwise, with 1,000 pending and 400 removed, 600 stay pending and
+            // 400 are added to credits.
+            if (removed == 0 && !skipped)
             {
                 Plugin.Log.LogInfo("REMOVE: no uncollected balls left; " + _pendingRemove + " not needed");
                 _pendingRemove = 0;

@@ -1,6 +1,7 @@
 /*
  * Runs a background thread that finds a port and token, connects a WebSocket on the loopback
- * address, and requires the peer to return a SHA-256 proof built from the token and a fresh nonce.
+ * address, proves the token to the peer without sending it, and requires the peer to return its own
+ * SHA-256 proof built from the token and a fresh nonce.
  * After that proof, incoming JSON messages are parsed into Inbox for another thread to drain, and
  * Send queues serialized objects that a sender task writes out. Connected and Status are the
  * shared flags other threads read. Start is called once, and after any failure or close the loop
@@ -62,9 +63,14 @@ namespace ValsaTro
         private volatile bool _stop;
         /// <summary>
         /// Key of the last logged condition, shared by ReadBridge and RunLoop so an identical
-        /// failure on every retry is logged once.
+        /// failure on every retry is logged once; cleared when a session connects.
         /// </summary>
         private string _lastLogged;
+        /// <summary>
+        /// Key of the last logged step (waiting, or connecting to a port), kept apart from
+        /// _lastLogged so that a step and the failure after it are not both logged on every retry.
+        /// </summary>
+        private string _lastStep;
         private int _ticks;
 
         public Link(string version) { _version = version; }
@@ -155,12 +161,12 @@ namespace ValsaTro
                 if (port <= 0 || port > 65535 || string.IsNullOrEmpty(token))
                 {
                     Status = "waiting for Velrabex Interactive";
-                    if (_lastLogged != "wait") { Plugin.Log.LogInfo("Velrabex link: waiting for " + BridgeFile()); _lastLogged = "wait"; }
+                    if (_lastStep != "wait") { Plugin.Log.LogInfo("Velrabex link: waiting for " + BridgeFile()); _lastStep = "wait"; }
                     Thread.Sleep(2000);
                     continue;
                 }
 
-                if (_lastLogged != "try" + port) { Plugin.Log.LogInfo("Velrabex link: connecting to 127.0.0.1:" + port); _lastLogged = "try" + port; }
+                if (_lastStep != "try" + port) { Plugin.Log.LogInfo("Velrabex link: connecting to 127.0.0.1:" + port); _lastStep = "try" + port; }
                 try
                 {
                     Session(port, token).GetAwaiter().GetResult();
@@ -192,11 +198,14 @@ namespace ValsaTro
                     // own timeout.
                     await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/playrooms"), cts.Token);
 
-                    // Handshake. A connection without the right token is closed.
+                    // Handshake. The token itself never leaves the game, so a process that merely
+                    // listens on the port learns nothing it could prove with; a connection without
+                    // the right token is closed.
                     string nonce = Hex(RandomNumberGenerator.GetBytes(16));
                     await SendRaw(ws, JsonSerializer.Serialize(new
                     {
-                        type = "hello", game = "playrooms", token, nonce,
+                        type = "hello", game = "playrooms",
+                        proof = Hex(SHA256.HashData(Encoding.UTF8.GetBytes(token + ":" + nonce + ":playrooms"))), nonce,
                         pluginVersion = _version, pid = Environment.ProcessId,
                         buildId = Compat.BuildId, unity = Compat.UnityVersion
                     }));
@@ -217,6 +226,7 @@ namespace ValsaTro
                     string junk; while (_outbox.TryTake(out junk)) { }
                     Connected = true;
                     Status = "connected";
+                    _lastLogged = null;
                     Plugin.Log.LogInfo($"Connected to Velrabex Interactive on 127.0.0.1:{port}");
                     try { OnConnected?.Invoke(); } catch { }
 
@@ -229,6 +239,8 @@ namespace ValsaTro
                             string m;
                             if (_outbox.TryTake(out m, 200)) await SendRaw(ws, m);
                         }
+                        // Once Stop is seen, aborting ends the receive that would wait for a quiet peer.
+                        if (_stop) ws.Abort();
                     });
 
                     try

@@ -14,11 +14,11 @@ namespace BRARIRIO
     /// <summary>
     /// Talks to Kaiser Interactive. Its launcher passes -kaiser-port N -kaiser-token T; without them
     /// the game runs alone and the menu shows that it waits. A background thread connects a WebSocket on
-    /// the loopback address and requires Kaiser Interactive to return a SHA-256 proof built from the token
-    /// and a fresh nonce. After that proof, commands come in: parsed into Inbox as BridgeMsg for the main
-    /// thread to drain, next to the link's own "_connected", "_disconnected" and "_invalid" entries; acks,
-    /// events and state go out: Send queues them for a sender task to write. After any failure or close
-    /// the loop reconnects with a growing delay until Stop.
+    /// the loopback address, proves the token without sending it and requires Kaiser Interactive to return
+    /// its own SHA-256 proof built from the token and a fresh nonce. After that proof, commands come in:
+    /// parsed into Inbox as BridgeMsg for the main thread to drain, next to the link's own "_connected",
+    /// "_disconnected" and "_invalid" entries; acks, events and state go out: Send queues them for a
+    /// sender task to write. After any failure or close the loop reconnects with a growing delay until Stop.
     /// </summary>
     public sealed class KaiserBridge
     {
@@ -38,7 +38,11 @@ namespace BRARIRIO
 
         private Thread _thread;
         private volatile bool _stop;
-        private string _lastLogged;
+        /// <summary>
+        /// Keys of the last logged condition and of the last logged step (waiting, connecting), kept
+        /// apart so that a step and the failure after it are not both logged on every retry.
+        /// </summary>
+        private string _lastLogged, _lastStep;
 
         public void Start()
         {
@@ -62,10 +66,11 @@ namespace BRARIRIO
             return sb.ToString();
         }
 
-        private void Log(string key, string text)
+        private void Log(string key, string text, bool step = false)
         {
-            if (_lastLogged == key) return;
-            _lastLogged = key;
+            ref string last = ref step ? ref _lastStep : ref _lastLogged;
+            if (last == key) return;
+            last = key;
             Debug.Log("[BRARIRIO] Kaiser link: " + text);
         }
 
@@ -85,12 +90,12 @@ namespace BRARIRIO
                 if (port <= 0 || port > 65535 || string.IsNullOrEmpty(token))
                 {
                     Status = "waiting for Kaiser Interactive";
-                    Log("wait", "no -kaiser-port/-kaiser-token on the command line; waiting");
+                    Log("wait", "no -kaiser-port/-kaiser-token on the command line; waiting", step: true);
                     Thread.Sleep(2000);
                     continue;
                 }
 
-                Log("try" + port, "connecting to 127.0.0.1:" + port);
+                Log("try" + port, "connecting to 127.0.0.1:" + port, step: true);
                 try
                 {
                     Session(port, token).GetAwaiter().GetResult();
@@ -117,8 +122,11 @@ namespace BRARIRIO
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
                     await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/braririo"), cts.Token);
 
+                // The hello proves the token without sending it, so a process that merely listens on the
+                // port learns nothing it could prove with.
                 string nonce = Hex(RandomNumberGenerator.GetBytes(16));
-                await SendRaw(ws, JsonSerializer.Serialize(new { type = "hello", game = "braririo", token, nonce }));
+                string helloProof = Hex(SHA256.HashData(Encoding.UTF8.GetBytes(token + ":" + nonce + ":braririo")));
+                await SendRaw(ws, JsonSerializer.Serialize(new { type = "hello", game = "braririo", proof = helloProof, nonce }));
                 string first = await Receive(ws, TimeSpan.FromSeconds(5));
                 if (first == null) throw new Exception("no welcome");
                 using (var welcome = JsonDocument.Parse(first))
@@ -141,6 +149,8 @@ namespace BRARIRIO
                         string m;
                         if (_outbox.TryTake(out m, 200)) await SendRaw(ws, m);
                     }
+                    // Once Stop is seen, aborting ends the receive that would wait for a quiet peer.
+                    if (_stop) ws.Abort();
                 });
 
                 try

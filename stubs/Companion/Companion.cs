@@ -1,7 +1,8 @@
 /*
  * STAND-IN for the two companion apps, Velrabex Interactive (peer of 001's Link) and Kaiser
  * Interactive (peer of 002's KaiserBridge): a loopback WebSocket server. It refuses a hello whose
- * token is not its own, answers the proof (hex SHA-256 of token:nonce:<app>), hands on every
+ * proof (hex SHA-256 of token:nonce:<game>) is not made with its own token, answers with its own
+ * proof (hex SHA-256 of token:nonce:<app>), hands on every
  * message it receives and sends what it is given. As Velrabex Interactive it writes the bridge
  * file the plug-in reads when it starts. One game at a time; the next connection is taken when
  * one ends.
@@ -92,17 +93,16 @@ namespace Companion
                 using (var d = JsonDocument.Parse(hello))
                 {
                     var r = d.RootElement;
-                    string token = r.TryGetProperty("token", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null;
+                    string proof = r.TryGetProperty("proof", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString() : null;
                     nonce = r.TryGetProperty("nonce", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null;
-                    if (!(r.TryGetProperty("type", out var ty) && ty.ValueKind == JsonValueKind.String && ty.GetString() == "hello") || token != Token || nonce == null)
+                    if (!(r.TryGetProperty("type", out var ty) && ty.ValueKind == JsonValueKind.String && ty.GetString() == "hello") || nonce == null || proof != Proof(nonce, Path.Substring(1)))
                     {
-                        Say("refused a hello with a wrong token");
+                        Say("refused a hello with a wrong token: " + hello);
                         await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "wrong token", CancellationToken.None);
                         return;
                     }
                 }
-                var proof = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Token + ":" + nonce + ":" + App))).ToLowerInvariant();
-                await SendRaw(ws, JsonSerializer.Serialize(new { type = "welcome", proof }));
+                await SendRaw(ws, JsonSerializer.Serialize(new { type = "welcome", proof = Proof(nonce, App) }));
                 _game = ws;
                 Say("game connected: " + hello);
                 try
@@ -117,6 +117,9 @@ namespace Companion
                 }
             }
         }
+
+        private string Proof(string nonce, string suffix) =>
+            Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Token + ":" + nonce + ":" + suffix))).ToLowerInvariant();
 
         /// <summary>Sends one text message to the connected game; false when none is connected.</summary>
         public async Task<bool> SendAsync(string text)

@@ -199,6 +199,7 @@ public class GameTests
         using var g = new Booted(link: true, token: "a-guess");
         g.Until(() => g.director.bridge.Status.StartsWith("not connected"), "the refusal");
         Assert.False(g.director.bridge.Connected);
-        lock (g.notes) Assert.Contains(g.notes, n => n.Contains("wrong token"));
+        // The refused hello proves the token without handing it to whoever listens on the port.
+        lock (g.notes) Assert.DoesNotContain("a-guess", g.notes.First(n => n.Contains("wrong token")));
     }
 }

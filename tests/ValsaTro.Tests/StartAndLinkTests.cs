@@ -46,6 +46,8 @@ public class StartAndLinkTests
             link.Start();
             w.Until(() => refused != null && link.Status.StartsWith("not connected"), "the refusal");
             Assert.False(link.Connected);
+            // The hello proves the token without handing it to whoever listens on the port.
+            Assert.DoesNotContain("a-guess", refused);
             link.Stop();
         }
         finally { File.WriteAllText(bridge, kept); }
