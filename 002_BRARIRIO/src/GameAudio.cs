@@ -104,7 +104,7 @@ namespace BRARIRIO
             var clip = Get(n); if (!clip) return null;
             var s = Free();
             s.transform.position = p;
-            s.clip = clip; s.pitch = pitch; s.spatialBlend = spatial; s.loop = false;
+            s.clip = clip; s.pitch = pitch; s.spatialBlend = spatial; s.loop = false; s.maxDistance = 120f;
             var cat = CatOf(n);
             s.volume = vol * Vol(cat);
             _poolCat[s] = cat;

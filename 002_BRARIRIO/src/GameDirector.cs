@@ -196,7 +196,7 @@ namespace BRARIRIO
             var s = Store.Save; s.currentLevel = n; s.lowLevel = low;
             s.bestLevel = Mathf.Max(s.bestLevel, n);
             Store.MarkSave();
-            if (instant) { _low = low; LoadLevel(n); return; }
+            if (instant) { _low = low; _pendingLevel = -1; ui.FadeTo(0f, 1.5f); LoadLevel(n); return; }   // also drops a pending transition
             _pendingLevel = n; _pendingLow = low; _pendingReason = reason;
             if (phase != Phase.Transition)
             {
@@ -467,7 +467,7 @@ namespace BRARIRIO
                         ui.SetMenuStatus(bridge.Status);
                         break;
                     case "cmd":
-                        if (_doneSet.Contains(msg.id)) { Ack(msg, true, "duplicate"); break; }
+                        if (_doneSet.Contains(msg.id) || _queue.Exists(q => q.id == msg.id)) { Ack(msg, true, "duplicate"); break; }
                         string why;
                         if (!Validate(msg, out why)) { Ack(msg, false, why); break; }
                         if (msg.op == "saveme_start" || msg.op == "saveme_sync" || msg.op == "saveme_end" ||

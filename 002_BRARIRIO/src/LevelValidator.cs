@@ -72,6 +72,7 @@ namespace BRARIRIO
                 {
                     d = Mathf.Min(d, PointSeg(a[i], b[j], b[(j + 1) % b.Count]));
                     d = Mathf.Min(d, PointSeg(b[j], a[i], a[(i + 1) % a.Count]));
+                    if (Crosses(a[i], a[(i + 1) % a.Count], b[j], b[(j + 1) % b.Count])) return 0f;   // edges cross, no corner inside
                 }
             }
             return d;
@@ -95,6 +96,12 @@ namespace BRARIRIO
                 if (pos && neg) return false;
             }
             return true;
+        }
+
+        static bool Crosses(Vector2 p, Vector2 q, Vector2 r, Vector2 s)
+        {
+            float Side(Vector2 o, Vector2 u, Vector2 v) => (u.x - o.x) * (v.y - o.y) - (u.y - o.y) * (v.x - o.x);
+            return Side(p, q, r) * Side(p, q, s) < 0f && Side(r, s, p) * Side(r, s, q) < 0f;
         }
 
         static float PointSeg(Vector2 p, Vector2 a, Vector2 b)

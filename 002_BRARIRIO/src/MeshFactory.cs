@@ -222,7 +222,7 @@ namespace BRARIRIO
         /// </summary>
         public static Mesh Lathe(Vector2[] profile, int seg = 32, float uvScale = 0.1f)
         {
-            string key = "la" + profile.Length + "_" + profile[0] + profile[profile.Length - 1] + seg;
+            string key = $"la{string.Join("", profile)}{seg}_{uvScale:F2}";
             if (Cache.TryGetValue(key, out Mesh cached)) return cached;
 
             var verts = new List<Vector3>();

@@ -360,7 +360,7 @@ namespace BRARIRIO
                 case State.Retreat:
                     {
                         float back = Mathf.Max(0f, 8f - stateTime * 16f);
-                        Move(transform.position + transform.forward * back * dt);
+                        Move(transform.position - transform.forward * back * dt);   // backs away from the player it faces
                         Look(pp, stateTime < 1.6f ? 1f : 0.4f, dt);
                         if (stateTime > 0.45f && stateTime < 0.5f) Play("Hiss", 0.15f, 1.1f);
                         // It rises once, late in the retreat — do not

@@ -211,7 +211,7 @@ namespace BRARIRIO
             _lamp.SetPropertyBlock(_mpb);
             if (warning && !_warned) GameAudio.I?.PlayAt("countdown_tick", transform.position, 0.7f, 0.7f);
             if (e > 0.05f && _warned) GameAudio.I?.PlayAt("crow_impact", transform.position, 0.6f, 0.6f);
-            _warned = warning;
+            _warned = warning || (_warned && e <= 0.05f);   // armed from the warning until the plate is out
         }
 
         public override Vector3 Push(Vector3 p)

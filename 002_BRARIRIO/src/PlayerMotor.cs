@@ -329,7 +329,7 @@ namespace BRARIRIO
             {
                 if (TryFindLedge(out var top))
                 {
-                    if (i.jumpPressed || Time.time <= _jumpBufferedUntil || Vector3.Dot(wish, (top - transform.position).normalized) > 0.5f)
+                    if (i.jumpPressed || Time.time <= _jumpBufferedUntil || Vector3.Dot(wish, new Vector3(top.x - transform.position.x, 0f, top.z - transform.position.z).normalized) > 0.5f)
                     {
                         StartMantle(top);
                         return;
@@ -410,7 +410,7 @@ namespace BRARIRIO
 
         public void CheckLeftWater()
         {
-            if (inWater && grounded && transform.position.y > waterLevel + 0.05f)
+            if (inWater && cc.isGrounded && transform.position.y > waterLevel + 0.05f)   // grounded is not updated while swimming
             {
                 inWater = false;
                 OnLeftWater?.Invoke();

@@ -229,6 +229,13 @@ public class BridgeTests
         Assert.True(g.director.ui.FadeAlpha < 0.35f);
         state = g.Next(m => m.t == "state" && m.phase == "playing", "the new level's state");
         Assert.Equal((7, LevelLibrary.Get(7).name), (state.level, state.levelName));
+
+        // a new run while a transition is pending drops it and lifts the fade
+        g.Do("goto", ",\"n\":3");
+        g.Frames(20, 0.05f);
+        Assert.Equal(("level 1", 1), (g.Do("new_run").msg, g.director.ShownLevel));
+        g.Play(() => g.director.ui.FadeAlpha == 0f, "the fade lifted", 3f);
+        Assert.Equal((Phase.Playing, 1), (g.director.phase, g.director.Level));
     }
 
     // ---------- J14: dev commands ----------

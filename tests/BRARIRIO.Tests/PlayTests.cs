@@ -439,11 +439,19 @@ public class PlayTests
         g.Click("Continue");
         g.Frames(5, Dt);
         Assert.True(g.Cmd("{\"t\":\"cmd\",\"id\":1,\"op\":\"dev_hands\",\"text\":\"piston\"}").ok);
+        var assets = ScriptableObject.CreateInstance<GameAssets>();
+        var impact = new AudioClip { length = 30f };
+        assets.clips = new[] { new NamedClip { name = "crow_impact", clip = impact } };
+        var audio = new GameObject("Audio").AddComponent<GameAudio>();
+        audio.Init(assets, g.director.cam.transform);
         int hits = 0;
         p.OnHazardHit += () => hits++;
         var at = p.transform.position;
         g.Until(() => hits > 0, "the piston", 30);
         g.Frames(6, Dt);
         Assert.True(Flat(p.transform.position, at) > 1f, $"{at} -> {p.transform.position}");
+        // the plate's own impact (pitch 0.6) sounds as it leaves the warning, not only the player's hit (0.7)
+        Assert.Contains(audio.GetComponentsInChildren<AudioSource>(), s => s.clip == impact && s.pitch == 0.6f);
+        UnityEngine.Object.Destroy(audio.gameObject);
     }
 }

@@ -130,6 +130,27 @@ public class WorldTests
         Assert.True(impact > 3f, $"the splash is sized from {impact} m/s");   // the speed of the fall: a big splash
         Assert.True(Flat(splash - start.top).magnitude > 2.4f);   // beyond the 5 m pad's half width
         Assert.Equal(w.player.waterLevel, splash.y);
+
+        // standing on the pad when the water over it recedes leaves the water
+        float level = w.player.waterLevel;
+        w.player.Teleport(start.top, 0f);
+        w.Run(0.5f);
+        w.player.waterLevel = start.top.y + 0.5f;
+        Assert.True(w.Run(1f, () => w.player.inWater));
+        bool left = false;
+        w.player.OnLeftWater += () => left = true;
+        w.player.waterLevel = level;
+        Assert.True(w.Run(1f, () => !w.player.inWater));
+        Assert.True(left);
+    }
+
+    [Fact]
+    public void Lathes_WithOtherMiddlePointsOrUvScale_AreOtherMeshes()
+    {
+        Vector2[] Profile(float mid) => new[] { new Vector2(2f, 0f), new Vector2(mid, 1f), new Vector2(1f, 2f) };
+        var a = MeshFactory.Lathe(Profile(3f), 12);
+        Assert.NotEqual(a.vertices, MeshFactory.Lathe(Profile(0.5f), 12).vertices);
+        Assert.NotEqual(a.uv, MeshFactory.Lathe(Profile(3f), 12, 0.5f).uv);
     }
 
     [Fact]
