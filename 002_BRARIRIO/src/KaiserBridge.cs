@@ -149,8 +149,8 @@ namespace BRARIRIO
                         string m;
                         if (_outbox.TryTake(out m, 200)) await SendRaw(ws, m);
                     }
-                    // Once Stop is seen, aborting ends the receive that would wait for a quiet peer.
-                    if (_stop) ws.Abort();
+                    // Once Stop is seen, a close frame follows what was sent; the peer's answer ends the receive.
+                    if (_stop) await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "stopped", CancellationToken.None);
                 });
 
                 try
