@@ -2,10 +2,9 @@
  * STAND-IN for the two companion apps, Velrabex Interactive (peer of 001's Link) and Kaiser
  * Interactive (peer of 002's KaiserBridge): a loopback WebSocket server. It refuses a hello whose
  * proof (hex SHA-256 of token:nonce:<game>) is not made with its own token, answers with its own
- * proof (hex SHA-256 of token:nonce:<app>), hands on every
- * message it receives and sends what it is given. As Velrabex Interactive it writes the bridge
- * file the plug-in reads when it starts. One game at a time; the next connection is taken when
- * one ends.
+ * proof (hex SHA-256 of token:nonce:<app>), hands on every message it receives and sends what it
+ * is given. As Velrabex Interactive it writes the bridge file the plug-in reads when it starts.
+ * One game at a time; the next connection is taken when one ends.
  */
 using System;
 using System.Collections.Concurrent;
