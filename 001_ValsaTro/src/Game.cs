@@ -549,7 +549,7 @@ namespace ValsaTro
         /// <summary>
         /// True while the hand vacuum is actively sucking. Any exception reads as not busy.
         /// </summary>
-        private static bool _vacuumBusy { get { try { var h = HandVac(); return h != null && h.IsSucking; } catch { return false; } } }
+        private static bool VacuumBusy { get { try { var h = HandVac(); return h != null && h.IsSucking; } catch { return false; } } }
 
         /// <summary>
         /// Runs every 0.5 s while playing. It re-grants tools and doors, applies vacuum upgrades
@@ -712,12 +712,12 @@ namespace ValsaTro
         private static void DropNow(TwoPixels.Room.RoomObject room, int rain, int added, int tail = 0)
         {
             if (!_extras.TryGetValue(room.Pointer, out var e)) return;
-            // count is the index of the first spot in the newest batch. With 50 spots, added 10,
-            // rain 4 and tail 2, count is 40, and indices 40–43 and 48–49 are dropped.
-            int count = Math.Max(0, e.Spots.Count - added);
+            // first is the index of the first spot in the newest batch. With 50 spots, added 10,
+            // rain 4 and tail 2, first is 40, and indices 40–43 and 48–49 are dropped.
+            int first = Math.Max(0, e.Spots.Count - added);
             var idx = new List<int>();
-            for (int i = count; i < Math.Min(e.Spots.Count, count + rain); i++) idx.Add(i);
-            for (int i = Math.Max(count, e.Spots.Count - tail); i < e.Spots.Count; i++) idx.Add(i);
+            for (int i = first; i < Math.Min(e.Spots.Count, first + rain); i++) idx.Add(i);
+            for (int i = Math.Max(first, e.Spots.Count - tail); i < e.Spots.Count; i++) idx.Add(i);
             foreach (int i in idx)
             {
                 var s = e.Spots[i];
@@ -938,7 +938,7 @@ namespace ValsaTro
                 {
                     // While the vacuum is sucking, live balls are skipped and only dormant spots
                     // are removed; the skipped ones stay pending.
-                    if (_vacuumBusy) { skipped = true; continue; }
+                    if (VacuumBusy) { skipped = true; continue; }
                     Balls.RemoveActive(b);
                     Balls.ReleaseBallInstance(b);
                     s._Instance_k__BackingField = null;
@@ -1216,18 +1216,18 @@ namespace ValsaTro
                             }
                             if (!UnityEngine.Physics.SphereCast(pos + Vector3.up * 0.01f, rr * 0.7f, Vector3.down, out _, rr * 1.5f, -1, UnityEngine.QueryTriggerInteraction.Collide)) floating++;
                         }
-                    // gemTime receives the stamina value and histTime the hunger value; -1 means
+                    // stamina and hunger are reported as gemTime and histTime; -1 means
                     // that entry was not found.
-                    float gemTime = -1f, histTime = -1f;
+                    float stamina = -1f, hunger = -1f;
                     var statusInfo = Status?.Status;
                     if (statusInfo != null)
                     {
-                        foreach (var res2 in statusInfo.Resources)
-                            if (res2.ResourceData?.ResourceType == TwoPixels.Services.Status.ResourceType.Stamina) gemTime = res2.CurrentResourceValue;
-                        foreach (var a2 in statusInfo.Attributes)
-                            if (a2.AttributeData?.AttributeType == TwoPixels.Services.Status.AttributeType.Hunger) histTime = a2.CurrentAttributeValue;
+                        foreach (var res in statusInfo.Resources)
+                            if (res.ResourceData?.ResourceType == TwoPixels.Services.Status.ResourceType.Stamina) stamina = res.CurrentResourceValue;
+                        foreach (var a in statusInfo.Attributes)
+                            if (a.AttributeData?.AttributeType == TwoPixels.Services.Status.AttributeType.Hunger) hunger = a.CurrentAttributeValue;
                     }
-                    return (true, "ok", new { floating, fallen, lost, live, gemTime, histTime });
+                    return (true, "ok", new { floating, fallen, lost, live, gemTime = stamina, histTime = hunger });
                 }
                 case "test_look":
                 {
@@ -1349,7 +1349,7 @@ namespace ValsaTro
             return new
             {
                 type = "state", phase, slot = ActiveSlot, mode = _run?.mode,
-                compat = Compat.Ok, compatProblem = Compat.Problem, build = Compat.BuildId, compatPins = Compat.BuildId == "26547504",
+                compat = Compat.Ok, compatProblem = Compat.Problem, build = Compat.BuildId, compatPins = Compat.BuildId == Compat.TestedBuild,
                 remainingOnMap = Math.Max(0L, total - done),
                 totalOnMap = total, collected = done,
                 pitCurrent = pitCur, pitMax,

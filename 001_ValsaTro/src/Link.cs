@@ -223,7 +223,7 @@ namespace ValsaTro
 
                     // Leftovers from an earlier session are discarded before Connected turns true,
                     // so the new peer only sees fresh messages.
-                    string junk; while (_outbox.TryTake(out junk)) { }
+                    while (_outbox.TryTake(out _)) { }
                     Connected = true;
                     Status = "connected";
                     _lastLogged = null;

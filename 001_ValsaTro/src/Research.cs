@@ -204,12 +204,12 @@ public static class Research
         if (o is IEnumerable e and not string) foreach (var x in e) yield return x;
         else
         {
-            var en = o.GetType().GetMethod("GetEnumerator", Type.EmptyTypes);
-            if (en == null) yield break;
-            var en1 = en.Invoke(o, null)!;
-            var mn = en1.GetType().GetMethod("MoveNext")!;
-            var cur = en1.GetType().GetProperty("Current")!;
-            for (var n = 0; n < 5000 && (bool)mn.Invoke(en1, null)!; n++) yield return cur.GetValue(en1);
+            var getEnumerator = o.GetType().GetMethod("GetEnumerator", Type.EmptyTypes);
+            if (getEnumerator == null) yield break;
+            var enumerator = getEnumerator.Invoke(o, null)!;
+            var mn = enumerator.GetType().GetMethod("MoveNext")!;
+            var cur = enumerator.GetType().GetProperty("Current")!;
+            for (var n = 0; n < 5000 && (bool)mn.Invoke(enumerator, null)!; n++) yield return cur.GetValue(enumerator);
         }
     }
 

@@ -136,7 +136,7 @@ namespace BRARIRIO
                         throw new Exception("Kaiser Interactive did not prove the session token");
                 }
 
-                string junk; while (_outbox.TryTake(out junk)) { }
+                while (_outbox.TryTake(out _)) { }
                 Connected = true;
                 Status = "Kaiser Interactive connected";
                 Log("up" + port, "connected on 127.0.0.1:" + port);
