@@ -7,7 +7,7 @@ namespace BRARIRIO
     {
         public static GameAudio I;
 
-        GameAssets _a;
+        GameAssets _assets;
         readonly List<AudioSource> _pool = new List<AudioSource>();
         readonly Dictionary<AudioSource, AudioCat> _poolCat = new Dictionary<AudioSource, AudioCat>();
         readonly Dictionary<string, AudioClip> _clips = new Dictionary<string, AudioClip>();
@@ -21,7 +21,7 @@ namespace BRARIRIO
 
         public void Init(GameAssets a, Transform listener)
         {
-            I = this; _a = a; _listener = listener;
+            I = this; _assets = a; _listener = listener;
             foreach (var nc in a.clips) if (nc.clip) _clips[nc.name] = nc.clip;
 
             for (int i = 0; i < 28; i++)
@@ -93,8 +93,8 @@ namespace BRARIRIO
             foreach (var s in _pool)
             {
                 if (!s.isPlaying) return s;
-                float rem = s.clip ? s.time / Mathf.Max(0.01f, s.clip.length) : 1f;
-                if (rem > best) { best = rem; steal = s; }
+                float played = s.clip ? s.time / Mathf.Max(0.01f, s.clip.length) : 1f;
+                if (played > best) { best = played; steal = s; }
             }
             return steal;
         }

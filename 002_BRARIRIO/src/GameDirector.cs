@@ -72,7 +72,7 @@ namespace BRARIRIO
             devMode = CommandLine.Has("-braririo-dev") || Application.isEditor;
 
             var s = Store.Save;
-            _levelNum = Mathf.Clamp(s.currentLevel, 1, 100);
+            _levelNum = Mathf.Clamp(s.currentLevel, 1, LevelLibrary.Count);
             _low = s.lowLevel <= 0 ? Mathf.Max(MinLevel, s.lowLevel) : 1;
             if (_low <= 0) _levelNum = 1;
 
@@ -168,7 +168,7 @@ namespace BRARIRIO
         // ---------- level transitions ----------
         void LoadLevel(int n)
         {
-            _levelNum = Mathf.Clamp(n, 1, 100);
+            _levelNum = Mathf.Clamp(n, 1, LevelLibrary.Count);
             var def = LevelLibrary.Get(_levelNum);
             level.Focus(_levelNum, true);
             env.Apply(def, def.bounds.center);
@@ -190,7 +190,7 @@ namespace BRARIRIO
         /// <summary>Request a level change, behind the 12 s transition fade unless instant.</summary>
         void SetLevel(int n, string reason, bool instant = false, int low = 1)
         {
-            n = Mathf.Clamp(n, 1, 100);
+            n = Mathf.Clamp(n, 1, LevelLibrary.Count);
             low = low <= 0 ? Mathf.Max(MinLevel, low) : 1;   // hub = 0 or any negative level
             if (low <= 0) n = 1;                             // negatives still number from 1 upward
             var s = Store.Save; s.currentLevel = n; s.lowLevel = low;
@@ -312,7 +312,7 @@ namespace BRARIRIO
                 SendState(true);
                 return;
             }
-            if (!tag.finish || _levelNum < 100) { _completeAt = -1f; return; }
+            if (!tag.finish || _levelNum < LevelLibrary.Count) { _completeAt = -1f; return; }
             if (_completeAt < 0) _completeAt = Time.time;
             if (Time.time - _completeAt < 0.25f) return;
             _completeAt = -1f;
@@ -326,7 +326,7 @@ namespace BRARIRIO
             var s = Store.Save;
             s.runCompleted = true;
             s.timesCompleted += 1;
-            s.bestLevel = 100;
+            s.bestLevel = LevelLibrary.Count;
             Store.MarkSave();
             Store.Tick(true);
             SetPhase(Phase.Victory);
@@ -499,7 +499,7 @@ namespace BRARIRIO
                     if (m.n < 1 || m.n > 100) { why = "n out of range"; return false; }
                     break;
                 case "goto":
-                    if (m.n < 1 || m.n > 100) { why = "level out of range"; return false; }
+                    if (m.n < 1 || m.n > LevelLibrary.Count) { why = "level out of range"; return false; }
                     break;
                 case "punch":
                     if (m.force < 0f || m.force > 3f) { why = "force out of range"; return false; }
@@ -556,7 +556,7 @@ namespace BRARIRIO
             for (int i = 0; i < n; i++)
             {
                 if (up)
-                    target = target < 0 ? target + 1 : (target == 0 ? 2 : Mathf.Min(100, target + 1));
+                    target = target < 0 ? target + 1 : (target == 0 ? 2 : Mathf.Min(LevelLibrary.Count, target + 1));
                 else
                     target = target > 1 ? target - 1 : (target >= 0 ? -1 : Mathf.Max(MinLevel, target - 1));
             }
@@ -701,7 +701,7 @@ namespace BRARIRIO
                     Ack(m, true);
                     break;
                 case "dev_finish":
-                    var fd = _levelNum >= 100 ? LevelLibrary.Get(_levelNum).Finish : LevelLibrary.Get(_levelNum + 1).Start;
+                    var fd = _levelNum >= LevelLibrary.Count ? LevelLibrary.Get(_levelNum).Finish : LevelLibrary.Get(_levelNum + 1).Start;
                     player.Teleport(fd.top + Vector3.up * 0.3f, player.yaw);
                     Ack(m, true, "on finish");
                     break;
@@ -712,7 +712,7 @@ namespace BRARIRIO
                     break;
                 case "dev_autopilot":
                     autopilot.enabledRun = m.value > 0;
-                    player.intent = autopilot.enabledRun ? (IIntentSource)autopilot : new KeyboardMouseIntent();
+                    player.intent = autopilot.enabledRun ? autopilot : new KeyboardMouseIntent();
                     Ack(m, true, autopilot.enabledRun ? "on" : "off");
                     break;
                 case "dev_menu":
@@ -729,7 +729,7 @@ namespace BRARIRIO
                     }
                     Ack(m, true, phase.ToString());
                     break;
-                case "dev_setting":   // "path=value", e.g. "resolutionScale=0.6"
+                case "dev_setting":   // "path=value", e.g. "fov=90"
                     var parts = (m.text ?? "").Split('=');
                     var gs = Store.Settings;
                     if (parts.Length == 2)
@@ -757,7 +757,7 @@ namespace BRARIRIO
                 {
                     // Cinematic forward spot, camera side vectors: text=clipToPlay, value=distance ahead,
                     // n=yaw degrees from camera forward, total=extra yaw toward camera,
-                    // force=boneHeadLift.
+                    // force=jaw opening.
                     var fwd = cam.transform.forward;
                     var look = Quaternion.Euler(0f, m.n, 0f) * new Vector3(fwd.x, 0f, fwd.z).normalized;
                     var dir = Quaternion.LookRotation(-look, Vector3.up) * Quaternion.Euler(0f, m.total, 0f);
@@ -788,8 +788,8 @@ namespace BRARIRIO
                     foreach (var pd in level.def.platforms)
                     {
                         if (!pd.Floats || pd.motion == PMotion.Linear || pd.motion == PMotion.Circle) continue;
-                        float d2 = Vector3.Distance(pd.top, player.transform.position);
-                        if (d2 < best) { best = d2; raft = pd; }
+                        float d = Vector3.Distance(pd.top, player.transform.position);
+                        if (d < best) { best = d; raft = pd; }
                     }
                     if (raft == null) { Ack(m, false, "no raft on this level"); break; }
                     // throw the player overboard ~1.3 m off the edge, facing the raft
@@ -813,9 +813,8 @@ namespace BRARIRIO
                 }
                 case "dev_fx":   // spawn a one-off gameplay particle effect at <value> m ahead of the camera
                 {
-                    var ahead = cam.transform.position;
                     var fwd = cam.transform.forward; fwd.y = 0f; fwd = fwd.normalized;
-                    var pt = ahead + fwd * Mathf.Max(1f, m.value); pt.y = 0f;
+                    var pt = cam.transform.position + fwd * Mathf.Max(1f, m.value); pt.y = 0f;
                     if (m.text == "wake")
                     {
                         for (int i = 0; i < 30; i++) GameFX.I.Wake(pt, cam.transform.right, 30f);

@@ -25,7 +25,7 @@ namespace BRARIRIO {
             player.AddComponent<CharacterController>();
             var motor = player.AddComponent<PlayerMotor>();
             Transform head = new GameObject("Head").transform;
-            head.SetParent(player.transform, false); head.localPosition = new Vector3(0, 1.62f, 0);
+            head.SetParent(player.transform, false); head.localPosition = new Vector3(0, PlayerMotor.EyeHeight, 0);
             motor.head = head;
             Transform shake = new GameObject("Shake").transform; shake.SetParent(head, false);
             GameObject camGo = new GameObject("Camera"); camGo.tag = "MainCamera"; camGo.transform.SetParent(shake, false);
@@ -39,15 +39,15 @@ namespace BRARIRIO {
 
             Transform sys = new GameObject("Systems").transform;
             sys.SetParent(transform, false);
-            T dd<T>(string n) where T : Component { var g = new GameObject(n); g.transform.SetParent(sys, false); return g.AddComponent<T>(); }
+            T AddSystem<T>(string n) where T : Component { var g = new GameObject(n); g.transform.SetParent(sys, false); return g.AddComponent<T>(); }
 
             // subsystems
-            var audio = dd<GameAudio>("Audio"); audio.Init(assets, camGo.transform);
-            var env = dd<WorldEnvironment>("Environment"); env.Init(assets.skyMaterial);
-            var water = dd<WaterSystem>("WaterSystem"); water.Init(Mats.Water); water.follow = camGo.transform;
-            var fx = dd<GameFX>("FX"); fx.Init(assets, camGo.transform);
-            var post = dd<PostFX>("PostFX"); post.Init();
-            var level = dd<CourseRuntime>("Course"); level.Init(motor);
+            var audio = AddSystem<GameAudio>("Audio"); audio.Init(assets, camGo.transform);
+            var env = AddSystem<WorldEnvironment>("Environment"); env.Init(assets.skyMaterial);
+            var water = AddSystem<WaterSystem>("WaterSystem"); water.Init(Mats.Water); water.follow = camGo.transform;
+            var fx = AddSystem<GameFX>("FX"); fx.Init(assets, camGo.transform);
+            var post = AddSystem<PostFX>("PostFX"); post.Init();
+            var level = AddSystem<CourseRuntime>("Course"); level.Init(motor);
             env.follow = camGo.transform;
 
             // the monster
@@ -75,12 +75,12 @@ namespace BRARIRIO {
             mon.course = level;
             mon.Init(motor);
             var jump = mg.AddComponent<Jumpscare>(); jump.monster = mon; jump.player = motor; jump.rig = rig; jump.cam = cam;
-            var crows = dd<CrowStrike>("Crows"); crows.Init(assets, motor, rig);
-            var ui = dd<GameUI>("UI"); ui.Init(assets);
+            var crows = AddSystem<CrowStrike>("Crows"); crows.Init(assets, motor, rig);
+            var ui = AddSystem<GameUI>("UI"); ui.Init(assets);
             var bridge = new KaiserBridge();
 
             // director
-            director = dd<GameDirector>("Director");
+            director = AddSystem<GameDirector>("Director");
             director.assets = assets; director.player = motor; director.rig = rig; director.cam = cam;
             director.level = level; director.env = env; director.monster = mon; director.jumpscare = jump;
             director.crows = crows; director.ui = ui; director.bridge = bridge;

@@ -43,7 +43,7 @@ namespace BRARIRIO {
     /// <summary>Everything adjustable.</summary>
     [Serializable] public class GameSettings {
         public const int Version = 2;
-        public int version = 2;
+        public int version = Version;
         public int quality = 2;          // 0 low 1 normal 2 high
         public int displayMode = 1;      // 0 exclusive fullscreen, 1 borderless, 2 windowed
         public int resWidth, resHeight;  // 0/0 = the display's native size
@@ -108,7 +108,7 @@ namespace BRARIRIO {
             if (version >= 2) return;
             visualPreset = 0; hudCorner = 0;
             hudMarginX = 36f; hudMarginY = 30f;
-            version = 2;
+            version = Version;
         }
     }
 
@@ -135,12 +135,12 @@ namespace BRARIRIO {
 
         /// <summary>Never trusted from disk.</summary>
         public void Clamp() {
-            currentLevel = Mathf.Clamp(currentLevel, 1, 100);
-            lowLevel = Mathf.Clamp(lowLevel, -999, 1);
+            currentLevel = Mathf.Clamp(currentLevel, 1, LevelLibrary.Count);
+            lowLevel = Mathf.Clamp(lowLevel, GameDirector.MinLevel, 1);
             if (lowLevel <= 0) currentLevel = 1;
-            bestLevel = Mathf.Clamp(bestLevel, 0, 100);
+            bestLevel = Mathf.Clamp(bestLevel, 0, LevelLibrary.Count);
             completedLevels ??= new List<int>();
-            completedLevels.RemoveAll(l => l < 1 || l > 100);
+            completedLevels.RemoveAll(l => l < 1 || l > LevelLibrary.Count);
         }
 
         public int currentLevel = 1;

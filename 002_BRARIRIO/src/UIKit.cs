@@ -172,8 +172,8 @@ namespace BRARIRIO
             var img = Panel(parent, "Btn" + text, aMin, aMax, new Color(1, 1, 1, 0.08f));
             var b = img.gameObject.AddComponent<Button>();
             ColorBlock cb = b.colors;
-            cb.highlightedColor = new Color(0.78f, 0.20f, 0.16f, 1f);
-            cb.normalColor = new Color(1, 1, 1, 1);
+            cb.highlightedColor = Accent;
+            cb.normalColor = Color.white;
             b.colors = cb;
             b.targetGraphic = img;
             Label(img.transform, text, 24, Title, Ink, TextAnchor.MiddleCenter);
