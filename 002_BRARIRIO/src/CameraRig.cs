@@ -24,18 +24,18 @@ namespace BRARIRIO
             float shake = _trauma * _trauma; // trauma^2 reads as "impact", not Perlin storm
             // Perlin noise scrolling over time = handheld wobble, smooth and continuous
             float t = Time.unscaledTime * 24f;
-            var p = new Vector3(
+            var angles = new Vector3(
                 (Mathf.PerlinNoise(_seed, t) - 0.5f) * 9f,
                 (Mathf.PerlinNoise(_seed + 1f, t) - 0.5f) * 9f,
                 (Mathf.PerlinNoise(_seed + 2f, t) - 0.5f) * 7f) * shake;
-            var r = new Vector3(
+            var offset = new Vector3(
                 (Mathf.PerlinNoise(_seed + 3f, t) - 0.5f),
                 (Mathf.PerlinNoise(_seed + 4f, t) - 0.5f), 0f) * 0.18f * shake;
             // the jump "dip" is a damped spring
             _dipV += (-_dip * 90f - _dipV * 14f) * dt;
             _dip += _dipV * dt;
-            shakeT.localRotation = Quaternion.Euler(p);
-            shakeT.localPosition = r + Vector3.up * _dip;
+            shakeT.localRotation = Quaternion.Euler(angles);
+            shakeT.localPosition = offset + Vector3.up * _dip;
             _fovKick = Mathf.Lerp(_fovKick, 0f, dt * 6f);
             if (cam) cam.fieldOfView = (Store.Settings?.fov ?? 80f) + _fovKick + extraFov;
         }

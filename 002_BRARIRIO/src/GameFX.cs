@@ -114,7 +114,7 @@ namespace BRARIRIO
                 var v = new Vector3(d.x * 1.8f, 2.5f + Rand.value * 2f, d.y * 1.8f);
                 Emit(_spray, p + new Vector3(d.x, 0.2f, d.y) * 0.5f, v, 0.6f + Rand.value * 0.6f, 0.9f + Rand.value * 0.6f, new Color(0.7f, 0.74f, 0.7f, 0.55f), Rand.value * 6f);
             }
-            for (int i = 0; i < 6f; i++)
+            for (int i = 0; i < 6; i++)
             {
                 Emit(_mist, p + Rand.insideUnitSphere * 0.6f + Vector3.up * 0.4f, Rand.insideUnitSphere * 0.3f,
                     2.2f + Rand.value * 1.5f, 2.5f + Rand.value * 1f, new Color(0.75f, 0.78f, 0.75f, 0.28f), Rand.value * 6f);

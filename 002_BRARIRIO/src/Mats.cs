@@ -50,8 +50,7 @@ namespace BRARIRIO
             Trim = Surf(a.metalAlbedo, a.metalNormal, new Color(0.92f, 0.78f, 0.3f), 0.35f, 0f, 1.2f, 0f, 0.1f);
 
             // pale skin for the hands
-            var pl = new Material(a.skinShader) { name = "HandSkin" };
-            PaleSkin = pl;
+            PaleSkin = new Material(a.skinShader) { name = "HandSkin" };
             PaleSkin.SetTexture("_BumpMap", a.skinNormal);
             PaleSkin.SetFloat("_Smoothness", 0.7f);
             PaleSkin.SetFloat("_DetailScale", 4f);
@@ -67,12 +66,10 @@ namespace BRARIRIO
                                       Crumble, Bouncy, SlickMat, Ghost })
                 m.SetFloat("_ObjectSpace", 1f);
 
-            var w = new Material(a.waterShader) { name = "Water" };
-            Water = w;
+            Water = new Material(a.waterShader) { name = "Water" };
             Water.SetTexture("_NormalMap", a.waterNormal);
 
-            var sk = new Material(a.skinShader) { name = "MonsterSkin" };
-            Skin = sk;
+            Skin = new Material(a.skinShader) { name = "MonsterSkin" };
             Skin.SetTexture("_BumpMap", a.skinNormal);
             Skin.SetFloat("_Smoothness", 0.42f);
             Skin.SetFloat("_Wet", 0.35f);
@@ -81,8 +78,7 @@ namespace BRARIRIO
             Skin.SetColor("_RimColor", new Color(0.62f, 0.7f, 0.78f));
             Skin.SetFloat("_RimPower", 2.6f);
 
-            var cw = new Material(a.skinShader) { name = "CrowSkin" };
-            CrowSkin = cw;
+            CrowSkin = new Material(a.skinShader) { name = "CrowSkin" };
             CrowSkin.SetTexture("_BumpMap", a.skinNormal);
             CrowSkin.SetFloat("_Smoothness", 0.55f);
             CrowSkin.SetColor("_RimColor", new Color(0.25f, 0.3f, 0.45f));

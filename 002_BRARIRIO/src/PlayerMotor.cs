@@ -146,9 +146,9 @@ namespace BRARIRIO
             if (inWater) { TickWater(dt, wish, i); return; }
 
             float maxSpeed = i.sprint && i.move.y > 0.1f ? SprintSpeed : WalkSpeed;
-            bool carried = Time.time < _knockbackUntil;
+            bool knockedBack = Time.time < _knockbackUntil;
 
-            if (grounded && !carried)
+            if (grounded && !knockedBack)
             {
                 Vector3 target = wish * maxSpeed;
                 float accel = wish.sqrMagnitude > 0.01f ? GroundAccel : GroundDecel;
@@ -165,14 +165,14 @@ namespace BRARIRIO
             else if (wish.sqrMagnitude > 0.01f)
             {
                 // Airborne (or knocked around): nudge, but don't exceed what you set off with.
-                Vector3 target = wish * Mathf.Max(maxSpeed, carried ? 0f : 0f);
+                Vector3 target = wish * maxSpeed;
                 Vector3 nudged = Vector3.MoveTowards(hv, target, AirAccel * dt) - hv;
                 var after = hv + nudged;
                 float cap = Mathf.Max(maxSpeed, hv.magnitude);
                 if (after.magnitude > cap) after = after.normalized * cap;
                 hv = after;
             }
-            else if (!carried)
+            else if (!knockedBack)
             {
                 hv = Vector3.MoveTowards(hv, Vector3.zero, 3f * dt); // airborne drift fades out
             }
@@ -214,7 +214,7 @@ namespace BRARIRIO
         {
             var cap0 = transform.position + Vector3.up * cc.radius;
             var cap1 = transform.position + Vector3.up * (cc.height - cc.radius);
-            int n = Physics.OverlapCapsuleNonAlloc(cap0, cap1, cc.radius, HazardHits, 1 << 9,
+            int n = Physics.OverlapCapsuleNonAlloc(cap0, cap1, cc.radius, HazardHits, 1 << Hazard.Layer,
                                                    QueryTriggerInteraction.Collide);
             for (int i = 0; i < n; i++)
             {

@@ -47,7 +47,7 @@ namespace BRARIRIO
             {
                 var f = follow.position;
                 // snap to grid so UVs don't swim
-                transform.position = new Vector3(Mathf.Round(f.x / 4f) * 4f, 0f, Mathf.Round(f.z / 4f) * 4f);
+                transform.position = new Vector3(Mathf.Round(f.x / 4f) * 4f, Level, Mathf.Round(f.z / 4f) * 4f);
             }
             Shader.SetGlobalVectorArray(RipplesId, _ripples);
             Shader.SetGlobalFloat(ClockId, Time.time);

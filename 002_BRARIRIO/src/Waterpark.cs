@@ -86,17 +86,17 @@ namespace BRARIRIO
             // mutually distant - so we take the biggest footprint we can afford and push out until the gap opens up.
             int[] spec = { 0, 3, 4, 6, 1, 8, 3, 5, 9, 2, 6, 3, 7, 4, 8, 3, 9, 6 };
             MinClearance = float.MaxValue; int k = 0;
-            for (int i = 1; i <= 100; i++)
+            for (int i = 1; i <= LevelLibrary.Count; i++)
             {
-                var a = LevelLibrary.Get(i).Start.top; var b = i < 100 ? LevelLibrary.Get(i + 1).Start.top : LevelLibrary.Get(i).Finish.top;
+                var a = LevelLibrary.Get(i).Start.top; var b = i < LevelLibrary.Count ? LevelLibrary.Get(i + 1).Start.top : LevelLibrary.Get(i).Finish.top;
                 var fw = new Vector2(b.x - a.x, b.z - a.z); if (fw.sqrMagnitude < 1f) continue; fw.Normalize();
                 var side = new Vector2(-fw.y, fw.x); var mid = new Vector2((a.x + b.x) * 0.5f, (a.z + b.z) * 0.5f);
                 for (int s = 0; s < 2; s++)
                 {
                     int kind = spec[k++ % spec.Length];
                     float half = (kind <= 2 || kind == 7 ? 1.45f : 1f) * Reach[kind];
-                    float sgn = ((s == 0) == (i % 2 == 0)) ? 1f : -1f; float off = half + 30f + Rand(ref rng) * 25f;
-                    var pos = mid + side * sgn * off + fw * ((Rand(ref rng) - 0.5f) * 20f);
+                    float sgn = ((s == 0) == (i % 2 == 0)) ? 1f : -1f; float off = half + 30f + Rand(rng) * 25f;
+                    var pos = mid + side * sgn * off + fw * ((Rand(rng) - 0.5f) * 20f);
 
                     // Keep the whole footprint clear of every platform, however big the structure is.
                     int guard = 0; while (Clearance(pos) < half + 18f && guard++ < 30) { off += 10f; pos = mid + side * sgn * off; }
@@ -106,7 +106,7 @@ namespace BRARIRIO
 
                     var go = new GameObject("WP_L" + i); go.transform.SetParent(root, false);
                     go.transform.position = new Vector3(pos.x, 0f, pos.y);
-                    go.transform.rotation = Quaternion.Euler(0, Rand(ref rng) * 360f, 0);
+                    go.transform.rotation = Quaternion.Euler(0, Rand(rng) * 360f, 0);
                     go.transform.localScale = Vector3.one * (kind <= 2 || kind == 7 ? 1.45f : 1f);
                     go.isStatic = true;
 
@@ -116,7 +116,7 @@ namespace BRARIRIO
                         case 0: SlideTower(t, rng); break;
                         case 1: Tornado(t); break;
                         case 2: BucketTower(t); break;
-                        case 3: LifeguardTower(t, fallenRight: Rand(ref rng) < .35f); break;
+                        case 3: LifeguardTower(t, fallenRight: Rand(rng) < .35f); break;
                         case 4: PoolRim(t, rng); break;
                         case 5: WavePoolHouse(t); break;
                         case 6: Palms(t, rng); break;
@@ -146,7 +146,7 @@ namespace BRARIRIO
         // These are built from rounded boxes, Lathe - a profile revolved once - and Tube, a ring swept along a
         // curve. The generated meshes get UVs and tangents, which the silhouette shader needs.
 
-        static float Rand(ref System.Random r) => (float)r.NextDouble();
+        static float Rand(System.Random r) => (float)r.NextDouble();
 
         // A slide: a tower with four legs and a platform at the top, and a tube spiralling down it.
         static void SlideTower(Transform t, System.Random rng)

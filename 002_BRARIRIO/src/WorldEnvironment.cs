@@ -98,14 +98,14 @@ namespace BRARIRIO
             if (_skyline) Destroy(_skyline.gameObject);
             _skyline = null;
             _bg = bg;
-            if (bg == 1)
+            if (bg == Waterpark.Index)
             {
                 _skyline = new GameObject("Skyline_Waterpark").transform;
                 _skyline.SetParent(transform, false);
                 Waterpark.Build(_skyline);
             }
             else BuildSkyline(Zone.Docks);
-            if (follow && bg != 1)
+            if (follow && bg != Waterpark.Index)
             {
                 // the city background stays in the shared base-zone style and recentres on the player
                 _skyline.position = new Vector3(follow.position.x, 0f, follow.position.z);
@@ -115,7 +115,7 @@ namespace BRARIRIO
             if (Mats.ConcreteTop)
             {
                 if (_concTop == default) { _concTop = Mats.ConcreteTop.GetColor("_BaseColor"); _concSide = Mats.ConcreteSide.GetColor("_BaseColor"); }
-                bool wp = bg == 1;
+                bool wp = bg == Waterpark.Index;
                 Mats.ConcreteTop.SetColor("_BaseColor", wp ? new Color(.68f, .75f, .74f) : _concTop);
                 Mats.ConcreteSide.SetColor("_BaseColor", wp ? new Color(.50f, .58f, .58f) : _concSide);
             }
@@ -140,7 +140,7 @@ namespace BRARIRIO
                 k = 1f;     // swap instantly
             }
             var want = _pal;
-            if (_bg == 1) Waterpark.Tint(ref want.fog, ref want.sky, ref want.equator, ref want.ground, ref want.sun,
+            if (_bg == Waterpark.Index) Waterpark.Tint(ref want.fog, ref want.sky, ref want.equator, ref want.ground, ref want.sun,
                                          ref want.density, ref want.sunIntensity, ref want.sunPitch);
             _palNow.fog      = Lerp(_palNow.fog,      want.fog,      k);
             _palNow.sky      = Lerp(_palNow.sky,      want.sky,      k);
@@ -179,14 +179,14 @@ namespace BRARIRIO
             // water absorption driven by the visual profile
             if (Mats.Water)
             {
-                bool wp = _bg == 1;
+                bool wp = _bg == Waterpark.Index;
                 Mats.Water.SetColor("_ShallowColor", (wp ? new Color(0.12f, 0.24f, 0.23f) : new Color(0.16f, 0.21f, 0.19f)) * vp.waterShallow);
                 Mats.Water.SetColor("_DeepColor", (wp ? new Color(0.015f, 0.06f, 0.065f) : new Color(0.03f, 0.05f, 0.055f)) * Mathf.Lerp(1f, 1.8f, Mathf.Clamp01(vp.waterShallow - 1f)));
                 Mats.Water.SetFloat("_Absorb", 1.1f * vp.absorb);
             }
             // followed background (segments stream through us) re-registers its centre each frame
-            if (_skyline && follow && _bg != 1) _skyline.position = new Vector3(follow.position.x, 0f, follow.position.z);
-            if (_bg == 1)
+            if (_skyline && follow && _bg != Waterpark.Index) _skyline.position = new Vector3(follow.position.x, 0f, follow.position.z);
+            if (_bg == Waterpark.Index)
             {
                 Waterpark.Tick(p.fog, t);
                 if (follow) Waterpark.Cull(follow.position, t);   // distant rides skip their draw/update
