@@ -107,9 +107,9 @@ public class CrowStrike : MonoBehaviour {
         Vector3 push = -back * 9.5f * c.force + Vector3.up * (3.6f + 1.2f * c.force);
         var cur = new Vector3(_player.velocity.x + push.x, 0, _player.velocity.z + push.z);
         if (cur.magnitude > MaxKnockSpeed) { // hard cap on horizontal speed
-            var capG = cur.normalized * MaxKnockSpeed;
-            push.x = capG.x - _player.velocity.x;
-            push.z = capG.z - _player.velocity.z;
+            var capped = cur.normalized * MaxKnockSpeed;
+            push.x = capped.x - _player.velocity.x;
+            push.z = capped.z - _player.velocity.z;
         }
         if (_player.velocity.y + push.y > 9f) push.y = Mathf.Max(0f, 9f - _player.velocity.y);
         _player.AddImpulse(push, 0.45f);
@@ -132,8 +132,8 @@ public class CrowStrike : MonoBehaviour {
                 Vector3 head = _player.head ? _player.head.position : _player.transform.position + Vector3.up * 1.6f;
                 Vector3 back = Quaternion.Euler(0, _player.yaw, 0) * Vector3.forward;
                 c.c = head + back * 0.35f + Vector3.down * 0.35f;
-                bool grounded = !_player.frozen && !_player.Mantling; // frozen or mantling players pause the arrival
-                if (!grounded && c.time > c.dur * 0.9f) c.time = c.dur * 0.9f; // hold at the wind-up beat
+                bool canStrike = !_player.frozen && !_player.Mantling; // frozen or mantling players pause the arrival
+                if (!canStrike && c.time > c.dur * 0.9f) c.time = c.dur * 0.9f; // hold at the wind-up beat
                 // Eased progress so the bird keeps closing on the head up to arrival.
                 float l = Mathf.Clamp01(c.time / c.dur);
                 float p = l * l * (1.6f - 0.6f * l);
@@ -144,7 +144,7 @@ public class CrowStrike : MonoBehaviour {
                 // Glide, then snap to Strike as it commits to the head.
                 if (l > 0.72f) c.Play("Strike", 0.08f);
                 else if (l > 0.35f) c.Play("Glide", 0.15f);
-                if (grounded) {
+                if (canStrike) {
                     // Land the hit on arrival, or early once the bird is close to the head.
                     if (l < 1f && !(l > 0.8f && (pos - c.c).magnitude < 0.6f)) continue;
                     ApplyHit(c); c.time = 0; c.Play("Flap", 0.1f);

@@ -29,10 +29,10 @@ namespace BRARIRIO
         {
             var k = Mathf.Repeat(c / def.speed + def.phase, 1f);
             var sec = k * def.speed;
-            var cycle = 0.65f * def.speed;
+            var hangTime = 0.65f * def.speed;
             warn = (k > 0.45f && k < 0.65f) ? (k - 0.45f) / 0.2f : 0f;
-            if (sec < cycle) return def.height;                                    // hung high
-            var t = sec - cycle;
+            if (sec < hangTime) return def.height;                                    // hung high
+            var t = sec - hangTime;
             float g = 24f, fall = Mathf.Sqrt(2f * def.height / g);
             if (t < fall) return def.height - 0.5f * g * t * t;                    // accelerating
             var s = Mathf.Clamp01((k - 0.85f) / 0.15f);                            // hauled back up

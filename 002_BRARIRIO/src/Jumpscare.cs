@@ -75,7 +75,7 @@ public class Jumpscare : MonoBehaviour {
     public void Tick(float dt) {
         if (!active) return;
         _t += dt;
-        float slam = _off ? 0.35f : 1.15f; float hold = _off ? 0.75f : 1.45f;
+        float slam = _off ? 0.35f : 1.15f; float hold = Duration;
         if (_t < slam) {
             if (!_off) {
                 var aim = Quaternion.LookRotation((MouthPoint - cam.transform.position).normalized, Vector3.up);

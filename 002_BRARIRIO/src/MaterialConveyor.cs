@@ -35,7 +35,7 @@ namespace BRARIRIO
             {
                 float t = (Mathf.Repeat(i / (float)_chev.Length + Time.time * Mathf.Abs(_p.conveyor) / _len * dir, 1f) - 0.5f) * (_len - 0.4f);
                 _chev[i].localPosition = _axis * t + Vector3.up * 0.01f;
-                _chev[i].localRotation = Quaternion.LookRotation(_axis * dir) * Quaternion.Euler(0, 0, 0);
+                _chev[i].localRotation = Quaternion.LookRotation(_axis * dir);
                 _chev[i].localScale = Vector3.one;
             }
         }

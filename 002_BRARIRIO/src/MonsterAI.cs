@@ -38,7 +38,7 @@ namespace BRARIRIO
         private float _patrolUntil, _pauseUntil, _circleAngle, _unseenFor, _riseY;
         private float _patrolSide = 1f;
         private float _lastRise = -99f;
-        private float _visFrames, _allFrames;   // %-of-day counter
+        private float _visFrames, _allFrames;   // frames on screen / all frames, for VisibleShare
         public bool HasModel => anim != null;
         public float VisibleShare => _visFrames / Mathf.Max(1f, _allFrames);
         /// <summary>Times the monster has been moved to a new spot.</summary>
@@ -204,19 +204,15 @@ namespace BRARIRIO
             _deadline = Time.time + survive;
             // Too far away to make the strike: if unseen, move in to strike range
             // along the line from the sound.
-            do
+            float range = StrikeRange;
+            Vector3 dir = Flat(transform.position - pos);
+            if (dir.magnitude > range * 1.3f && !InView(transform.position))
             {
-                float range0 = StrikeRange;
-                Vector3 dir0 = Flat(transform.position - pos);
-                if (dir0.magnitude > range0 * 1.3f && !InView(transform.position))
-                {
-                    Vector3 at0 = pos + dir0.normalized * range0;
-                    transform.position = new Vector3(at0.x, -1.1f, at0.z);
-                    Repositions++;
-                }
-                FaceTowards(pos, 0.35f);
+                Vector3 at = pos + dir.normalized * range;
+                transform.position = new Vector3(at.x, -WadeDepth, at.z);
+                Repositions++;
             }
-            while (false);
+            FaceTowards(pos, 0.35f);
             if (survive <= 0.05f) { _quad = true; StartLunge(0.2f); return; }
             state = State.Alert; stateTime = 0f;
             _vel = Vector3.zero;
@@ -270,7 +266,7 @@ namespace BRARIRIO
                 case State.Surfacing:
                     {
                         float k = Mathf.Clamp01(stateTime / 2.6f);
-                        float y = Mathf.Lerp(_riseY, -1.1f, 1 - (1 - k) * (1 - k));
+                        float y = Mathf.Lerp(_riseY, -WadeDepth, 1 - (1 - k) * (1 - k));
                         var f = transform.position + transform.forward * 0.6f * dt;
                         transform.position = new Vector3(f.x, y, f.z);
                         FaceTowards(pp, dt * 1.5f);
@@ -402,7 +398,7 @@ namespace BRARIRIO
         float YawTo(Vector3 p) { Vector3 d = p - transform.position; return Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg; }
 
         /// <summary>
-        /// Begin a calling call: the monster comes to a standstill, turns toward the
+        /// Begin a call: the monster comes to a standstill, turns toward the
         /// player and calls for a while before giving way. Deliberately does NOT
         /// trigger the hunt.
         /// </summary>
@@ -571,7 +567,7 @@ namespace BRARIRIO
                 float budget = cam.y + 0.1f - ho;
                 float k = Mathf.Clamp01(_callT / 3.6f);
                 float y = Mathf.Lerp(PeekDeep, budget, 1 - (1 - k) * (1 - k) * (1 - k));
-                transform.position = new Vector3(_peekSpot.x, Mathf.Min(y, -1.1f), _peekSpot.z);
+                transform.position = new Vector3(_peekSpot.x, Mathf.Min(y, -WadeDepth), _peekSpot.z);
                 // Lean forward toward the player while up.
                 _peekLean = Mathf.MoveTowards(_peekLean, 14f, dt * 6f);
                 if (_callStep == CallStep.Turn && k >= 0.9f) _callStep = CallStep.Speak;
@@ -606,11 +602,11 @@ namespace BRARIRIO
                     Quaternion.LookRotation(d) * Quaternion.Euler(_peekLean, 0f, 0f),
                     Mathf.Clamp01(dt * 2f));
             // Two-frequency head aim around the camera.
-            Vector3 aside2 = Vector3.Cross(Vector3.up, d.normalized);
-            Vector3 look2 = cam
-                + aside2 * (_callOffset + Mathf.Sin(_callT * 0.7f) * 0.6f)
+            Vector3 aside = Vector3.Cross(Vector3.up, d.normalized);
+            Vector3 look = cam
+                + aside * (_callOffset + Mathf.Sin(_callT * 0.7f) * 0.6f)
                 + Vector3.up * (0.4f + Mathf.Sin(_callT * 1.3f) * 0.3f);
-            _callLook = Vector3.Lerp(_callLook, look2, Mathf.Clamp01(dt * 1.5f));
+            _callLook = Vector3.Lerp(_callLook, look, Mathf.Clamp01(dt * 1.5f));
             Look(_callLook, _callStep == CallStep.Withdraw ? 0.3f : 1f, dt);
         }
 
@@ -671,11 +667,10 @@ namespace BRARIRIO
                 case Patrol.Approach:
                     // Walk toward a point held at a distance from the player, pause
                     // there to be seen, then walk away.
-                    Vector3 pt = pp;
                     Vector3 dir = routeFwd * 0.85f + across * _patrolSide * 0.5f;
-                    target = pt + dir.normalized * heldDist;
+                    target = pp + dir.normalized * heldDist;
                     speed = 1.5f;
-                    if (Flat(transform.position - pt).magnitude < heldDist + 1.5f)
+                    if (Flat(transform.position - pp).magnitude < heldDist + 1.5f)
                     {
                         if (_pauseUntil <= 0f) _pauseUntil = Time.time + UnityEngine.Random.Range(3f, 5f);
                         if (Time.time < _pauseUntil) pause = true;        // let them see it
@@ -739,7 +734,7 @@ namespace BRARIRIO
                     Vector3 spot = rp2 + Vector3.Cross(Vector3.up, fwd2).normalized * (_patrolSide * 9f);
                     if (course.NearestPlatform(spot, out _) > 3.5f && !InView(spot))
                     {
-                        transform.position = new Vector3(spot.x, -1.1f, spot.z);
+                        transform.position = new Vector3(spot.x, -WadeDepth, spot.z);
                         FaceTowards(pp, 1f);
                         Repositions++;
                         _unseenFor = 0f;
@@ -783,15 +778,15 @@ namespace BRARIRIO
             if (_vel.sqrMagnitude > 0.05f) FaceTowards(transform.position + _vel, dt * 1.2f);
             Move(transform.position + _vel * dt);
             // Stand back up on two legs once it is lurking again.
-            float v01 = _vel.magnitude;
+            float curSpeed = _vel.magnitude;
             if (_quad && state == State.Lurk) { Play("Rise", 0.2f); _quad = false; }
-            if (v01 > 0.25f)
-                Play("Walk", 0.35f, Mathf.Clamp(v01 / WalkClipSpeed, 0.5f, 1.8f));
+            if (curSpeed > 0.25f)
+                Play("Walk", 0.35f, Mathf.Clamp(curSpeed / WalkClipSpeed, 0.5f, 1.8f));
             else Play("Idle", 0.5f);
             // Footfalls: a ripple and a wade sound at a foot on each stride.
-            if (v01 > 0.25f)
+            if (curSpeed > 0.25f)
             {
-                _stepT += dt * v01 / WalkClipSpeed * 2f / 2.6f;
+                _stepT += dt * curSpeed / WalkClipSpeed * 2f / 2.6f;
                 if (_stepT >= 1f)
                 {
                     _stepT -= 1f;
@@ -827,7 +822,7 @@ namespace BRARIRIO
                 if (course != null && course.NearestPlatform(p, out _) < 3.5f) continue;   // platform under it
                 if (cam == null || !InView(p))
                 {
-                    transform.position = new Vector3(p.x, -1.1f, p.z);
+                    transform.position = new Vector3(p.x, -WadeDepth, p.z);
                     FaceTowards(near, 1f);
                     Repositions++;
                     return;
@@ -835,7 +830,7 @@ namespace BRARIRIO
             }
             // Fallback: straight behind the player.
             Vector3 ap = near + Quaternion.Euler(0, yaw + 180, 0) * Vector3.forward * dist;
-            transform.position = new Vector3(ap.x, -1.1f, ap.z);
+            transform.position = new Vector3(ap.x, -WadeDepth, ap.z);
             Repositions++;
         }
 
@@ -884,8 +879,8 @@ namespace BRARIRIO
         {
             // Below wading height it rises back up quickly; otherwise it stays at it.
             float sy = transform.position.y < -1.11f
-                ? Mathf.MoveTowards(transform.position.y, -1.1f, 30f * Time.deltaTime)
-                : -1.1f;
+                ? Mathf.MoveTowards(transform.position.y, -WadeDepth, 30f * Time.deltaTime)
+                : -WadeDepth;
             transform.position = new Vector3(p.x, sy, p.z);
         }
 
@@ -910,7 +905,7 @@ namespace BRARIRIO
         {
             if (state == State.Catch || state == State.Hidden) _headLookWeight = 0f;
 
-            if ((bool)head && _headLookWeight > 0.01f)
+            if (head && _headLookWeight > 0.01f)
             {
                 // Aim the face at the target from where the rig says the face
                 // currently points; large errors are covered a part at a time.
