@@ -97,7 +97,7 @@ namespace BRARIRIO
         // sqrt and nothing more.
         private static float FlightTime(float h, float vy0)
         {
-            float g = 24f;
+            float g = PlayerMotor.Gravity;
             float fl = g * 1.12f;
             float t = Mathf.Max(0, vy0 / g);
             float d = (vy0 > 0 ? vy0 * vy0 / (2 * g) : 0) - h;
@@ -160,9 +160,9 @@ namespace BRARIRIO
 
             // Where we are heading: the middle of the platform, unless an arm is
             // working over the middle and it can stand somewhere that isn't.
-            var from0 = m.transform.position;
-            var aim = AimPoint(cur, curT.position, from0);
-            var toAim = new Vector3(aim.x - from0.x, 0, aim.z - from0.z);
+            var fromPos = m.transform.position;
+            var aim = AimPoint(cur, curT.position, fromPos);
+            var toAim = new Vector3(aim.x - fromPos.x, 0, aim.z - fromPos.z);
             float distToAim = toAim.magnitude;
             var worldWish = distToAim > 0.01f ? toAim / distToAim : Quaternion.Euler(0, m.yaw, 0) * Vector3.forward;
 
@@ -191,7 +191,6 @@ namespace BRARIRIO
                 return it;
             }
 
-            var fromPos = m.transform.position;
             var horiz = new Vector3(m.velocity.x, 0, m.velocity.z);
 
             // -----------------------------------------------------------------
@@ -211,11 +210,11 @@ namespace BRARIRIO
                 // actually travelling.
                 float h = aim.y - fromPos.y;
                 float t = FlightTime(h, m.velocity.y);
-                var endXZ = t > 0.03f ? toAim / t : toAim.normalized * (t < 0 ? 8.4f : horiz.magnitude);
+                var endXZ = t > 0.03f ? toAim / t : toAim.normalized * (t < 0 ? PlayerMotor.SprintSpeed : horiz.magnitude);
                 // never ask for more than a sprint
-                if (endXZ.magnitude > 8.4f) endXZ = endXZ.normalized * 8.4f;
-                it.sprint = endXZ.magnitude > 6f;
-                float cap = it.sprint ? 8.4f : 6f;
+                if (endXZ.magnitude > PlayerMotor.SprintSpeed) endXZ = endXZ.normalized * PlayerMotor.SprintSpeed;
+                it.sprint = endXZ.magnitude > PlayerMotor.WalkSpeed;
+                float cap = it.sprint ? PlayerMotor.SprintSpeed : PlayerMotor.WalkSpeed;
                 it.move = ToLocal(m, endXZ / cap);
                 _last = $"air t={t:F2}";
                 return it;
@@ -271,7 +270,7 @@ namespace BRARIRIO
             float distFlat = LevelValidator.PolyDistance(LevelValidator.Footprint(from, fromT.position - from.top),
                                                          LevelValidator.Footprint(cur, curT.position - cur.top));
             float rise = aim.y - fromPos.y;
-            float reach = LevelValidator.Reach(rise, 8.4f, -1f);
+            float reach = LevelValidator.Reach(rise, PlayerMotor.SprintSpeed, -1f);
             bool canCrossFromHere = distFlat <= reach * 0.82f;
 
             // how much of the takeoff run is still ahead of the player
@@ -304,11 +303,11 @@ namespace BRARIRIO
             float tJump = FlightTime(rise, PlayerMotor.JumpVelocity);
             // from the edge to the point it is jumping at, a touch past it
             float needFrom = Mathf.Max(0.5f, distToAim - lead + 0.3f);
-            float need = tJump > 0 ? needFrom / tJump : 8.4f;
+            float need = tJump > 0 ? needFrom / tJump : PlayerMotor.SprintSpeed;
             // A little over the exact figure - under-jumping is what made it miss.
-            need = Mathf.Clamp(need * 1.05f, 2.5f, 8.4f);
-            it.sprint = need > 6f;
-            it.move = ToLocal(m, worldWish * (need / (it.sprint ? 8.4f : 6f)));
+            need = Mathf.Clamp(need * 1.05f, 2.5f, PlayerMotor.SprintSpeed);
+            it.sprint = need > PlayerMotor.WalkSpeed;
+            it.move = ToLocal(m, worldWish * (need / (it.sprint ? PlayerMotor.SprintSpeed : PlayerMotor.WalkSpeed)));
             if (lead < 0.45f && horiz.magnitude > need * 0.8f)
             {
                 it.jumpPressed = true;

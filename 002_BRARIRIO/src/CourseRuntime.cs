@@ -112,14 +112,14 @@ namespace BRARIRIO
         /// </summary>
         public void Focus(int level, bool buildNow)
         {
-            focus = Mathf.Clamp(level, 1, 100);
+            focus = Mathf.Clamp(level, 1, LevelLibrary.Count);
             if (buildNow)
                 for (int n = focus - Behind; n <= focus + 1; n++) EnsureBuilt(n);
         }
 
         void EnsureBuilt(int n)
         {
-            if (n < 1 || n > 100 || _sections.ContainsKey(n)) return;
+            if (n < 1 || n > LevelLibrary.Count || _sections.ContainsKey(n)) return;
             _sections[n] = BuildSection(LevelLibrary.Get(n));
         }
 
@@ -131,9 +131,9 @@ namespace BRARIRIO
             for (int d = 0; d <= Ahead; d++)
             {
                 int n = focus + d;
-                if (n <= 100 && !_sections.ContainsKey(n)) { EnsureBuilt(n); return; }
+                if (n <= LevelLibrary.Count && !_sections.ContainsKey(n)) { EnsureBuilt(n); return; }
             }
-            if (focus - 1 >= 1 && !_sections.ContainsKey(focus - 1)) { EnsureBuilt(focus - 1); return; }
+            if (focus - Behind >= 1 && !_sections.ContainsKey(focus - Behind)) { EnsureBuilt(focus - Behind); return; }
             // Tear down far sections, keep the corridor hysteresis for route streaming.
             List<int> trim = null;
             foreach (var k in _sections.Keys)
@@ -233,7 +233,7 @@ namespace BRARIRIO
             away = Vector3.zero;
             for (int n = focus - 1; n <= focus + 2; n++)
             {
-                if (n < 1 || n > 100) continue;
+                if (n < 1 || n > LevelLibrary.Count) continue;
                 foreach (var pl in LevelLibrary.Get(n).platforms)
                 {
                     Vector3 d = new Vector3(p.x - pl.top.x, 0, p.z - pl.top.z);
@@ -427,7 +427,7 @@ namespace BRARIRIO
                         col = new GameObject("Collider");
                         col.transform.SetParent(go.transform, false);
                         col.transform.localPosition = new Vector3(0, -th / 2, 0);
-                        AddBox(col, new Vector3(p.size.x, th, p.size.y));
+                        AddBox(col, box);
                         break;
                     }
 
@@ -698,8 +698,7 @@ namespace BRARIRIO
         {
             float R() => (float)rng.NextDouble();
             var anchors = l.platforms.FindAll(p => p.route);
-            int n = 7;
-            for (int k = 0; k < n; k++)
+            for (int k = 0; k < 7; k++)
             {
                 var a = anchors[rng.Next(anchors.Count)].top;
                 Vector3 pos = default;
@@ -710,7 +709,7 @@ namespace BRARIRIO
                     placed = true;
                     for (int nb = l.number - 1; nb <= l.number + 1 && placed; nb++)
                     {
-                        if (nb < 1 || nb > 100) continue;
+                        if (nb < 1 || nb > LevelLibrary.Count) continue;
                         foreach (var pl in LevelLibrary.Get(nb).platforms)
                             if (new Vector2(pl.top.x - pos.x, pl.top.z - pos.z).sqrMagnitude < 81f) { placed = false; break; }
                     }
@@ -800,7 +799,7 @@ namespace BRARIRIO
                     }
                     else M(MeshFactory.RoundedBox(new Vector3(.3f, .3f, .3f), .05f), Mats.Warning, new Vector3(0, 4, 0), Vector3.zero);
                     break;
-                default: // coast
+                default: // Maw
                     {
                         float h = 10 + R() * 8;
                         M(MeshFactory.Cylinder(.6f, h, 12, .5f), Mats.Stripe, new Vector3(0, h / 2 - 2, 0), new Vector3(0, 0, 18 + R() * 10));

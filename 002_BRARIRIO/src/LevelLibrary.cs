@@ -35,9 +35,9 @@ namespace BRARIRIO
                 mk(b);
                 // never leave a level too short to read
                 int routeN = def.platforms.FindAll(p => p.route).Count;
-                if (routeN < 13 && i < 99)
+                if (routeN < 13 && i < Count - 1)
                     b.Zigzag(13 - routeN, b.G(2.3f, 2.9f), 1.8f, PKind.Grate, 1.9f);
-                if (i == 99) b.Finale(2.6f);
+                if (i == Count - 1) b.Finale(2.6f);
                 _all.AddRange(def.platforms);
                 b.RescueRafts(_all);
                 var box = new Bounds(def.Start.top, Vector3.one);

@@ -23,10 +23,10 @@ namespace BRARIRIO
 
         /// <summary>max horizontal gap the player can clear when landing dy higher, moving at `speed`
         /// m/s with launch velocity v0 (default: the player's jump velocity)</summary>
-        public static float Reach(float dy, float speed = 8.4f, float v0 = -1f)
+        public static float Reach(float dy, float speed = PlayerMotor.SprintSpeed, float v0 = -1f)
         {
             if (v0 < 0f) v0 = PlayerMotor.JumpVelocity;
-            float g = 24f, down = 26.88f;
+            float g = PlayerMotor.Gravity, down = 26.88f;
             float tu = v0 / g;                                // time to the peak
             float peak = v0 * v0 / (2f * g);
             float dh = peak - dy;                             // fall from the peak to the landing height
@@ -217,7 +217,7 @@ namespace BRARIRIO
         public static string ValidateCourse(IList<LevelDef> levels)
         {
             var report = new StringBuilder();
-            if (levels.Count != 100) report.AppendLine($"{levels.Count} levels instead of 100");
+            if (levels.Count != LevelLibrary.Count) report.AppendLine($"{levels.Count} levels instead of 100");
             var route = Route(levels);
 
             for (int i = 0; i < route.Count - 1; i++)
