@@ -36,7 +36,7 @@ namespace UnityEngine
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
-        // Sub-meshes, the index format and the list setters the game's mesh builders use (added beside the above).
+        // Sub-meshes, the index format and the list setters the game's mesh builders use.
         private int[][] _subMeshes = { new int[0] };
 
         public IndexFormat indexFormat { get; set; }

@@ -73,7 +73,7 @@ static class Kaiser
 
 public class BridgeTests
 {
-    // ---------- J12: connection and outbound messages ----------
+    // ---------- connection and outbound messages ----------
 
     [Fact]
     public void Connecting_is_announced_state_is_pushed_and_the_link_comes_back_after_a_drop()
@@ -123,7 +123,7 @@ public class BridgeTests
         Assert.True(g.Do("ping").ok);
     }
 
-    // ---------- J13: bridge commands ----------
+    // ---------- bridge commands ----------
 
     [Fact]
     public void Kaiser_window_and_settings_answer_at_once_and_bad_arguments_are_refused_with_reasons()
@@ -238,7 +238,7 @@ public class BridgeTests
         Assert.Equal((Phase.Playing, 1), (g.director.phase, g.director.Level));
     }
 
-    // ---------- J14: dev commands ----------
+    // ---------- dev commands ----------
 
     [Fact]
     public void Dev_ops_that_place_the_player_the_view_the_monster_and_effects()
@@ -295,7 +295,7 @@ public class BridgeTests
         Assert.Equal((true, "skyline-camera offset 0.000 m"), Pair(g.Do("dev_hands", ",\"text\":\"skyline\"")));
         Assert.Equal((true, ""), Pair(g.Do("dev_hands", ",\"text\":\"victory\"")));   // no victory screen up
 
-        // J17: the director asks the voice for a call, the monster speaks it, and stop cuts it off
+        // The director asks the voice for a call, the monster speaks it, and stop cuts it off
         Assert.StartsWith("idle, next in 0.5s (call) calls=0", g.Do("dev_voice", ",\"text\":\"soon\"").msg);
         g.Until(() => g.director.monster.voice.Describe().StartsWith("speaking call"), "the monster to speak");
         var stop = g.Do("dev_voice", ",\"text\":\"stop\"");

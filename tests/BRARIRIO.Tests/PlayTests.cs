@@ -7,7 +7,7 @@ using BRARIRIO;
 using UnityEngine;
 using Xunit;
 
-/// <summary>One short test per job of the game (reference §4), each through the game booted from GameRoot
+/// <summary>One short test per job of the game, each through the game booted from GameRoot
 /// with frames run by the stand-in loop, observed as a player or Kaiser Interactive would.</summary>
 public class PlayTests
 {
@@ -35,7 +35,6 @@ public class PlayTests
 
     static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
 
-    // J1
     [Fact]
     public void Boot_ShowsTheMenuAndLinkStatus_OverTheBuiltCourse_WithTheMonsterWadingOutOfView()
     {
@@ -65,7 +64,7 @@ public class PlayTests
         Assert.Equal(MonsterAI.State.Lurk, d.monster.state);
     }
 
-    // J2: New run
+    // New run
     [Fact]
     public void Menu_ShowsTheSavedRun_AndNewRunStartsItOverAtLevel1()
     {
@@ -83,7 +82,7 @@ public class PlayTests
         Assert.Equal(7, s.bestLevel);
     }
 
-    // J2: Quit
+    // Quit
     [Fact]
     public void Menu_Quit_SavesWhatChanged_AndEndsTheLoop()
     {
@@ -107,7 +106,6 @@ public class PlayTests
         finally { requested.SetValue(null, false); }              // this process goes on to other tests
     }
 
-    // J3
     [Fact]
     public void Keys_WalkStrafeSprintAndJump_AsThePlayerHoldsThem()
     {
@@ -158,7 +156,7 @@ public class PlayTests
         Assert.Equal(floor, p.transform.position.y, 2);
     }
 
-    // J4 and J27 (the zone's atmosphere follows the level)
+    // The zone's atmosphere follows the level too
     [Fact]
     public void NextStartPad_CompletesTheLevel_IntoTheNextZone_AndPenaltyLevelsClimbBackThroughTheHub()
     {
@@ -199,7 +197,6 @@ public class PlayTests
         Assert.Equal(2, d.Level);
     }
 
-    // J5
     [Fact]
     public void FinishOfLevel100_IsVictory_WithTheRunsStats_AndItsButtonsAfter7Seconds()
     {
@@ -228,7 +225,7 @@ public class PlayTests
         Assert.Contains("BEST LEVEL 100    RUNS COMPLETED 1", g.Texts("Menu"));
     }
 
-    // J6, J15, J16 and J27 (danger in the water)
+    // Also the danger shown in the water
     [Fact]
     public void FallingIn_CountsAFall_TheMonsterHuntsAndCatches_ThenTheJumpscare_AndARespawnAtTheStart()
     {
@@ -267,7 +264,6 @@ public class PlayTests
         Assert.Equal((1, 1), (state.falls, state.deaths));
     }
 
-    // J7
     [Fact]
     public void Straying400MetresFromTheLevel_RespawnsAtItsStart()
     {
@@ -282,7 +278,7 @@ public class PlayTests
         Assert.Equal(0, Store.Save.falls);
     }
 
-    // J8, typed into the player example: a tap lasts two 60 fps frames, a hold its seconds more
+    // Typed into the player example: a tap lasts two 60 fps frames, a hold its seconds more
     [Fact]
     public void Esc_PausesAndResumes_CtrlR_Restarts_AndPauseQuitsToTheMenu()
     {
@@ -317,7 +313,7 @@ public class PlayTests
         Assert.Empty(g.Texts("Pause"));
     }
 
-    // J9 and J26, typed into the player example
+    // Typed into the player example
     [Fact]
     public void SettingsScreen_ChangesFovAmbienceAndDisplayMode_AppliedToCameraAudioAndScreen_AndSavedToSettingsJson()
     {
@@ -351,7 +347,6 @@ public class PlayTests
         Assert.Contains("PLAY", g.Texts("Menu"));
     }
 
-    // J10
     [Fact]
     public void Progress_SurvivesARestart_ThroughSaveJson_AndContinueResumesEvenAPenaltyLevel()
     {
@@ -378,7 +373,6 @@ public class PlayTests
         }
     }
 
-    // J11
     [Fact]
     public void CommandLine_DataFolder_DevMode_AndAutostart()
     {
@@ -403,7 +397,6 @@ public class PlayTests
         }
     }
 
-    // J18
     [Fact]
     public void Punch_SendsACrowThatShovesThePlayerBackwards()
     {
@@ -427,7 +420,6 @@ public class PlayTests
         Assert.True(top > at.y + 0.05f);                                   // and a hop up
     }
 
-    // J19
     [Fact]
     public void APiston_PushesThePlayerStandingInItsPath()
     {

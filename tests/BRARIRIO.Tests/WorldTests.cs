@@ -245,7 +245,7 @@ public class WorldTests
         using var w = new World(1);
         w.AddMonster();   // Calm places it out of view
         var m = w.monster.transform.position;
-        Assert.Equal(-1.1f, m.y, 3);
+        Assert.Equal(-MonsterAI.WadeDepth, m.y, 3);
         for (float h = 0f; h <= 7f; h += 3.5f) Assert.False(InView(w.cam, new Vector3(m.x, h, m.z)), $"seen at {m}");
         Assert.True(w.course.NearestPlatform(m, out _) >= 3.5f);
     }
@@ -286,7 +286,7 @@ public class WorldTests
         Assert.True(Flat(at - w.cam.transform.position).magnitude < 10f);
         Assert.True(w.Run(8f, () => !w.monster.Calling), w.voice.Describe());
         Assert.Contains("calls=1", w.voice.Describe());
-        Assert.True(w.monster.transform.position.y <= -1.1f);
+        Assert.True(w.monster.transform.position.y <= -MonsterAI.WadeDepth);
     }
 
     [Fact]
