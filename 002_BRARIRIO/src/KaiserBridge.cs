@@ -125,8 +125,11 @@ namespace BRARIRIO
                 // The hello proves the token without sending it, so a process that merely listens on the
                 // port learns nothing it could prove with.
                 string nonce = Hex(RandomNumberGenerator.GetBytes(16));
-                string helloProof = Hex(SHA256.HashData(Encoding.UTF8.GetBytes(token + ":" + nonce + ":braririo")));
-                await SendRaw(ws, JsonSerializer.Serialize(new { type = "hello", game = "braririo", proof = helloProof, nonce }));
+                await SendRaw(ws, JsonSerializer.Serialize(new
+                {
+                    type = "hello", game = "braririo",
+                    proof = Hex(SHA256.HashData(Encoding.UTF8.GetBytes(token + ":" + nonce + ":braririo"))), nonce
+                }));
                 string first = await Receive(ws, TimeSpan.FromSeconds(5));
                 if (first == null) throw new Exception("no welcome");
                 using (var welcome = JsonDocument.Parse(first))

@@ -217,7 +217,7 @@ namespace BRARIRIO
         public static string ValidateCourse(IList<LevelDef> levels)
         {
             var report = new StringBuilder();
-            if (levels.Count != LevelLibrary.Count) report.AppendLine($"{levels.Count} levels instead of 100");
+            if (levels.Count != LevelLibrary.Count) report.AppendLine($"{levels.Count} levels instead of {LevelLibrary.Count}");
             var route = Route(levels);
 
             for (int i = 0; i < route.Count - 1; i++)

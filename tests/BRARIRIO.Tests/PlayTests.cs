@@ -64,7 +64,6 @@ public class PlayTests
         Assert.Equal(MonsterAI.State.Lurk, d.monster.state);
     }
 
-    // New run
     [Fact]
     public void Menu_ShowsTheSavedRun_AndNewRunStartsItOverAtLevel1()
     {
@@ -82,7 +81,6 @@ public class PlayTests
         Assert.Equal(7, s.bestLevel);
     }
 
-    // Quit
     [Fact]
     public void Menu_Quit_SavesWhatChanged_AndEndsTheLoop()
     {
@@ -225,7 +223,6 @@ public class PlayTests
         Assert.Contains("BEST LEVEL 100    RUNS COMPLETED 1", g.Texts("Menu"));
     }
 
-    // Also the danger shown in the water
     [Fact]
     public void FallingIn_CountsAFall_TheMonsterHuntsAndCatches_ThenTheJumpscare_AndARespawnAtTheStart()
     {
